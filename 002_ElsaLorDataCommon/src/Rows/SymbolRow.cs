@@ -1,0 +1,9 @@
+using ElsaLor.Options;
+
+namespace ElsaLor.Data.Common.Rows;
+
+/// <summary>
+/// An option row without an expiry, right or strike makes SymbolCatalog throw.
+/// </summary>
+public sealed record SymbolRow(int Id, string Name, SymbolType Type,
+    DateOnly? ExpirationDate, Right? Right, double? Strike);

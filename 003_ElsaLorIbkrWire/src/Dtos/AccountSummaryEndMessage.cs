@@ -1,0 +1,4 @@
+namespace ElsaLor.Ibkr.Wire.Dtos;
+
+/// <summary>Variation conforming to <c>accountSummaryEnd(&lt;reqId&gt;)</c>.</summary>
+public sealed record AccountSummaryEndMessage(int ReqId);

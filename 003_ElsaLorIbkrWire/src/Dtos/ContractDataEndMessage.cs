@@ -1,0 +1,4 @@
+namespace ElsaLor.Ibkr.Wire.Dtos;
+
+/// <summary>Variation: terminator of a contractDetails batch.</summary>
+public sealed record ContractDataEndMessage(int ReqId);

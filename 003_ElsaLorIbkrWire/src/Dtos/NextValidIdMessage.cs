@@ -1,0 +1,4 @@
+namespace ElsaLor.Ibkr.Wire.Dtos;
+
+/// <summary>The server's next available order id.</summary>
+public sealed record NextValidIdMessage(int OrderId);

@@ -1,0 +1,4 @@
+namespace ElsaLor.Ibkr.Wire.Dtos;
+
+/// <summary>Variation: terminator of a positions batch.</summary>
+public sealed record PositionEndMessage;

@@ -1,0 +1,1 @@
+namespace ElsaLor.Ibkr.Wire.Dtos;

@@ -1,0 +1,23 @@
+using System.Text.Json;
+using ElsaLor.Contracts;
+
+namespace ElsaLor.Cli.Output;
+
+/// <summary>Writes one run event per line as newline-delimited JSON.</summary>
+public sealed class EventWriter : IRunEventSink
+{
+    private readonly TextWriter _out;
+
+    public EventWriter(TextWriter @out)
+    {
+        _out = @out;
+    }
+
+    public void Write(object evt)
+    {
+        // Serialize through the runtime type so every member of the concrete event survives the trip.
+        var type = evt.GetType();
+        // Serializing as object would drop members that exist only on the derived type.
+        _out.WriteLine(JsonSerializer.Serialize(evt, type, JsonDefaults.CamelCase));
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Threading;
+
+namespace ElsaLor.Live.InteractiveBrokers.Client;
+
+internal sealed class DisposeAction : IDisposable
+{
+    private Action? onDispose;
+    public DisposeAction(Action onDispose) => this.onDispose = onDispose;
+    /// <summary>
+    /// Exchange clears the field before invoking, so repeated or concurrent Dispose calls run the
+    /// action at most once.
+    /// </summary>
+    public void Dispose() { Interlocked.Exchange(ref onDispose, null)?.Invoke(); }
+}

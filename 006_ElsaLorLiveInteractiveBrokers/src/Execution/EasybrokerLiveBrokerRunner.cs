@@ -1,0 +1,16 @@
+namespace ElsaLor.Live.InteractiveBrokers.Execution;
+
+/// <summary>
+/// Host wiring for <c>easybroker</c> sessions. Inherits all behaviour from the
+/// shared TWS runner; only the broker type tag and human-readable name are
+/// Easybroker-specific.
+/// </summary>
+public sealed class EasybrokerLiveBrokerRunner : TwsLiveBrokerRunner
+{
+    /// <summary>
+    /// This tag must match the session's broker type string exactly for this runner to be selected.
+    /// </summary>
+    public override string BrokerType => "easybroker";
+
+    protected override string BrokerName => "Easybroker";
+}

@@ -1,0 +1,137 @@
+using ElsaLor.Backtesting.Plots;
+using ElsaLor.Core.Orders;
+
+namespace ElsaLor.Backtesting.Results;
+
+/// <summary>Everything the backtester produced: equity curve, fills, trades, positions and performance metrics.</summary>
+public sealed record BacktestResult
+{
+    /// <summary>Marked-to-market equity curve.</summary>
+    public required IReadOnlyList<EquityPoint> EquityCurve { get; init; }
+
+    /// <summary>Every fill callback.</summary>
+    public required IReadOnlyList<Fill> Fills { get; init; }
+
+    /// <summary>
+    /// Cost-aware round-trip records: one per held position on the active selection path, with per-leg
+    /// fill prices, deducted transaction costs and per-trade net/gross P&amp;L (issue #23). Derivable from
+    /// <see cref="Fills"/> + per-day records; populated alongside <see cref="Fills"/>.
+    /// </summary>
+    public required IReadOnlyList<TradeRecord> Trades { get; init; }
+
+    /// <summary>Per-round-trip P&amp;L summary (the legacy flat round-trip view; <see cref="Trades"/> is the cost-aware path-level record).</summary>
+    public required IReadOnlyList<PositionRecord> Positions { get; init; }
+
+    /// <summary>Per-session P&amp;L, for a day-by-day view.</summary>
+    public required IReadOnlyList<DailyPnl> DailyBreakdown { get; init; }
+
+    /// <summary>Per-session underlying price + regime (the level-aware replayer's reference series); empty under the legacy replayer.</summary>
+    public IReadOnlyList<UnderlyingPoint> UnderlyingCurve { get; init; } = Array.Empty<UnderlyingPoint>();
+
+    /// <summary>Per-strategy <see cref="PlotSeries"/> (gated by the strategy's <c>BacktestPlots</c> / <c>LivePlots</c> policy; issue #30). Empty when no plots were emitted.</summary>
+    public IReadOnlyList<PlotSeries> Plots { get; init; } = Array.Empty<PlotSeries>();
+
+    /// <summary>Capital the backtest started with.</summary>
+    public required decimal StartingCapital { get; init; }
+
+    /// <summary>Final portfolio equity.</summary>
+    public required decimal EndingEquity { get; init; }
+
+    /// <summary>Equity P&amp;L (ending minus starting).</summary>
+    public required decimal TotalPnl { get; init; }
+
+    /// <summary>Maximum peak-to-trough drawdown, as a fraction in [0, 1].</summary>
+    public required double MaxDrawdown { get; init; }
+
+    /// <summary>Sharpe ratio over the daily equity returns (zero when they have no variance).</summary>
+    public required double Sharpe { get; init; }
+
+    /// <summary>Sortino ratio over the daily equity returns (downside deviation in the denominator; zero when there are no negative days).</summary>
+    public required double Sortino { get; init; }
+
+    /// <summary>Fraction of round trips that were winners.</summary>
+    public required double WinRate { get; init; }
+
+    /// <summary>Gross profits over gross losses (zero when there are no losses).</summary>
+    public required double ProfitFactor { get; init; }
+
+    /// <summary>Number of completed round trips.</summary>
+    public required int TradeCount { get; init; }
+
+    /// <summary>Total calendar-return percentage: <c>(Ending / Starting − 1) × 100</c>. Null when Starting ≤ 0.</summary>
+    public required double? TotalReturn { get; init; }
+
+    /// <summary>
+    /// Compound annualised growth rate as a percentage:
+    /// <c>(Ending / Starting) ^ (1 / (sessions / 252)) − 1) × 100</c> using the 252-trading-day
+    /// convention. Null when Starting ≤ 0 or there are no sessions.
+    /// </summary>
+    public required double? Cagr { get; init; }
+
+    /// <summary>
+    /// Calmar ratio: CAGR percentage divided by <see cref="MaxDrawdown"/> percentage. Null when
+    /// MaxDrawdown is 0 or CAGR is null. Positive = growing capital relative to pain; negative = losing.
+    /// </summary>
+    public required double? Calmar { get; init; }
+
+    /// <summary>
+    /// Fraction of sessions with at least one fill, as a percentage. Null when there are no sessions.
+    /// Low exposure means the strategy was manufacturing activity on most days — a green flag worth watching
+    /// in a Hold-dominant replayer (issue #18).
+    /// </summary>
+    public required double? Exposure { get; init; }
+
+    /// <summary>Expected value per round trip: <c>( Σwins  +  Σlosses ) / tradeCount</c>. Zero when there are no round trips.</summary>
+    public required decimal Expectancy { get; init; }
+
+    /// <summary>Mean profit across winning round trips. Zero when there are no winners.</summary>
+    public required decimal AverageWin { get; init; }
+
+    /// <summary>Mean loss across losing round trips (signed, negative). Zero when there are no losers.</summary>
+    public required decimal AverageLoss { get; init; }
+
+    /// <summary>The single largest winning round trip. Zero when there are no winners.</summary>
+    public required decimal LargestWin { get; init; }
+
+    /// <summary>The single largest losing round trip (signed, negative). Zero when there are no losers.</summary>
+    public required decimal LargestLoss { get; init; }
+
+    /// <summary>Per-bar latest entry margin (issue #42). Empty curve and null aggregates when margin enforcement is unset.</summary>
+    public IReadOnlyList<MarginPoint> MarginCurve { get; init; } = Array.Empty<MarginPoint>();
+
+    /// <summary>Peak entry margin observed across the run; 0 when margin enforcement is unset.</summary>
+    public decimal PeakMargin { get; init; }
+
+    /// <summary>Average entry margin across the run; 0 when margin enforcement is unset.</summary>
+    public decimal AverageMargin { get; init; }
+
+    /// <summary>
+    /// Peak margin ÷ current equity expressed as a percentage; null when margin enforcement is unset
+    /// (the field is meaningless without entry leverage configured).
+    /// </summary>
+    public double? MarginUtilization { get; init; }
+
+    /// <summary>Count of candidate orders the budget rejected. Always 0 when margin enforcement is unset.</summary>
+    public int RejectedOrders { get; init; }
+
+    /// <summary>The total top-up raised when capital-raise mode is on; null when off (the typical path).</summary>
+    public decimal? CapitalRaisedFrom { get; init; }
+
+    /// <summary>
+    /// Sessions skipped because the per-day <c>MarginBudget</c> exhausted with no fills placed (issue #51).
+    /// Used to disambiguate "no trades this day" from "engine bug" in coverage reports.
+    /// </summary>
+    public int MarginDaysSkipped { get; init; }
+
+    /// <summary>
+    /// Total broker commission across every fill in the run (sum of <c>Fill.Commission</c>). Zero when
+    /// the profile's <c>Costs</c> block is absent or all rates are zero (issue #23).
+    /// </summary>
+    public decimal TotalCommission { get; init; }
+
+    /// <summary>
+    /// Total realised slippage across every fill in the run (sum of <c>|FillPrice − BookPrice| × Qty</c>).
+    /// Zero when the profile's <c>Costs</c> block is absent (issue #23).
+    /// </summary>
+    public decimal TotalSlippage { get; init; }
+}
