@@ -1,14 +1,14 @@
 namespace ElsaLor.Contracts;
 
 /// <summary>
-/// The generic fill <c>Origin</c> vocabulary a <see cref="FillDto"/> carries to name which
+/// The generic fill <c>Origin</c> vocabulary a <see cref="FillEvent"/> carries to name which
 /// fill-ingestion path produced it, without leaking an execution ingestor's internal fill-origin
 /// enum across the transport contract.
 /// </summary>
 /// <remarks>
 /// Written as plain strings (the same payload as a literal) so a serialized fill reads as the bare
 /// genericized label. The vocabulary is open — a new execution ingestor mints a new origin string
-/// (per the <see cref="FillDto"/> contract) — and this class names the shared members so a native
+/// (per the <see cref="FillEvent"/> contract) — and this class names the shared members so a native
 /// fill emitter and a projector reference the value rather than repeating the literal.
 /// </remarks>
 public static class FillOrigins

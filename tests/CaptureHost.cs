@@ -1,0 +1,43 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+
+namespace ElsaLor.Tests;
+
+/// <summary>A local HTTP listener that answers 200 to every request and keeps each request body.</summary>
+public sealed class CaptureHost : IDisposable
+{
+    readonly HttpListener _listener = new();
+    public ConcurrentQueue<string> Bodies { get; } = new();
+    public string Url { get; }
+
+    public CaptureHost()
+    {
+        Url = $"http://127.0.0.1:{FreePort()}/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); } catch { return; }
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    Bodies.Enqueue(await reader.ReadToEndAsync());
+                context.Response.StatusCode = 200;
+                context.Response.Close();
+            }
+        });
+    }
+
+    public static int FreePort()
+    {
+        var socket = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        socket.Start();
+        var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+        socket.Stop();
+        return port;
+    }
+
+    public void Dispose() => _listener.Close();
+}
