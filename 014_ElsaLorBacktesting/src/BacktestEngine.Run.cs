@@ -186,14 +186,14 @@ public sealed partial class BacktestEngine<TMarket>
             UnderlyingCurve = _underlyingCurve,
             Plots = _plots.Series(),
             MarginCurve = _marginCurve,
+            PeakMargin = _marginCurve.Count == 0 ? 0m : _marginCurve.Max(p => p.Requirement),
+            AverageMargin = _marginCurve.Count == 0 ? 0m : _marginCurve.Average(p => p.Requirement),
+            MarginUtilization = _marginCurve.Count == 0 || _startingCapital <= 0m ? null
+                : (double)_marginCurve.Max(p => p.Requirement) / (double)_startingCapital,
+            RejectedOrders = _rejectedOrders,
+            MarginDaysSkipped = _marginDaysSkipped,
+            CapitalRaisedFrom = _capitalRaisedFrom,
         };
-        result.PeakMargin = _marginCurve.Count == 0 ? 0m : _marginCurve.Max(p => p.Requirement);
-        result.AverageMargin = _marginCurve.Count == 0 ? 0m : _marginCurve.Average(p => p.Requirement);
-        result.MarginUtilization = _marginCurve.Count == 0 || _startingCapital <= 0m ? null
-            : (double)_marginCurve.Max(p => p.Requirement) / (double)_startingCapital;
-        result.RejectedOrders = _rejectedOrders;
-        result.MarginDaysSkipped = _marginDaysSkipped;
-        result.CapitalRaisedFrom = _capitalRaisedFrom;
         return result;
     }
 

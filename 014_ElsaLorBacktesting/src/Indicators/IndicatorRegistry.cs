@@ -78,7 +78,7 @@ internal sealed class IndicatorRegistry : IIndicatorRegistry
             // A null instrument counts every registration as unfollowed.
             if (instrument is null || !r.Source.Instrument.Equals(instrument))
                 unfollowed++;
-            else if (r.Source.Field != PriceField.Close)
+            else if (r.Source.Field != PriceField.Last)
                 notSeeded++;
             else
                 registrations.Add(r);

@@ -12,14 +12,14 @@ public sealed record BacktestResult
     /// <summary>Every fill callback.</summary>
     public required IReadOnlyList<Fill> Fills { get; init; }
 
-    /// <summary>
-    /// Cost-aware round-trip records: one per held position on the active selection path, with per-leg
-    /// fill prices, deducted transaction costs and per-trade net/gross P&amp;L (issue #23). Derivable from
-    /// <see cref="Fills"/> + per-day records; populated alongside <see cref="Fills"/>.
-    /// </summary>
+    /// <summary>Complete round trips, opened and wholly closed, in close order.</summary>
     public required IReadOnlyList<TradeRecord> Trades { get; init; }
 
-    /// <summary>Per-round-trip P&amp;L summary (the legacy flat round-trip view; <see cref="Trades"/> is the cost-aware path-level record).</summary>
+    /// <summary>Every <em>position-track</em> round trip, the holding each <see cref="TradeRecord"/> touched included.</summary>
+    /// <remarks>
+    /// Unlike <see cref="Trades"/>, a position that reversed through flat is two records —
+    /// which is what a per-position log should show, and what the merge hides.
+    /// </remarks>
     public required IReadOnlyList<PositionRecord> Positions { get; init; }
 
     /// <summary>Per-session P&amp;L, for a day-by-day view.</summary>
@@ -49,39 +49,36 @@ public sealed record BacktestResult
     /// <summary>Sortino ratio over the daily equity returns (downside deviation in the denominator; zero when there are no negative days).</summary>
     public required double Sortino { get; init; }
 
-    /// <summary>Fraction of round trips that were winners.</summary>
+    /// <summary>
+    /// Counted over positions, not over Trades; a position with zero P&amp;L counts in the total
+    /// but is neither a win nor a loss.
+    /// </summary>
     public required double WinRate { get; init; }
 
-    /// <summary>Gross profits over gross losses (zero when there are no losses).</summary>
+    /// <summary>
+    /// 0 when there is neither gain nor loss, and positive infinity when there are gains but no
+    /// losses.
+    /// </summary>
     public required double ProfitFactor { get; init; }
 
-    /// <summary>Number of completed round trips.</summary>
+    /// <summary>
+    /// The number of positions, which can differ from Trades.Count.
+    /// </summary>
     public required int TradeCount { get; init; }
 
-    /// <summary>Total calendar-return percentage: <c>(Ending / Starting − 1) × 100</c>. Null when Starting ≤ 0.</summary>
+    /// <summary>Overall return: total net P&amp;L over <see cref="StartingCapital"/> — <c>EndingEquity / StartingCapital − 1</c> by another name, so the headline figure reads the same way the period figures below do.</summary>
     public required double? TotalReturn { get; init; }
 
-    /// <summary>
-    /// Compound annualised growth rate as a percentage:
-    /// <c>(Ending / Starting) ^ (1 / (sessions / 252)) − 1) × 100</c> using the 252-trading-day
-    /// convention. Null when Starting ≤ 0 or there are no sessions.
-    /// </summary>
+    /// <summary>Annualized growth of the book, as net P&amp;L would deliver it if it compounded — read as a projection from the period's rate, not as what this period returned.</summary>
     public required double? Cagr { get; init; }
 
-    /// <summary>
-    /// Calmar ratio: CAGR percentage divided by <see cref="MaxDrawdown"/> percentage. Null when
-    /// MaxDrawdown is 0 or CAGR is null. Positive = growing capital relative to pain; negative = losing.
-    /// </summary>
+    /// <summary>Annualized return over the period's worst peak-to-trough loss.</summary>
     public required double? Calmar { get; init; }
 
-    /// <summary>
-    /// Fraction of sessions with at least one fill, as a percentage. Null when there are no sessions.
-    /// Low exposure means the strategy was manufacturing activity on most days — a green flag worth watching
-    /// in a Hold-dominant replayer (issue #18).
-    /// </summary>
+    /// <summary>The fraction of the run's trading days on which the book was holding anything.</summary>
     public required double? Exposure { get; init; }
 
-    /// <summary>Expected value per round trip: <c>( Σwins  +  Σlosses ) / tradeCount</c>. Zero when there are no round trips.</summary>
+    /// <summary>Mean realized P&amp;L per position — positive means a position won on average.</summary>
     public required decimal Expectancy { get; init; }
 
     /// <summary>Mean profit across winning round trips. Zero when there are no winners.</summary>
@@ -129,9 +126,6 @@ public sealed record BacktestResult
     /// </summary>
     public decimal TotalCommission { get; init; }
 
-    /// <summary>
-    /// Total realised slippage across every fill in the run (sum of <c>|FillPrice − BookPrice| × Qty</c>).
-    /// Zero when the profile's <c>Costs</c> block is absent (issue #23).
-    /// </summary>
+    /// <summary>Sum of per-leg slippage against the composite mid, over every fill (DESIGN.md §6, §11.5, §14).</summary>
     public decimal TotalSlippage { get; init; }
 }
