@@ -83,6 +83,26 @@ public sealed class GridOptionDataSource : IMarketDataSource<OptionMarket>
     /// <summary>The narrowest width a quote can have and still count as pulled.</summary>
     internal const double PulledWidthFloor = 1;
 
+    public GridOptionDataSource(ISymbolCatalogSource catalogSource, ITickSource tickSource, IExchangeCalendar calendar,
+        OptionStreamScope scope, IStrategyLogger? log = null, IOpenInterestSource? openInterestSource = null,
+        TimeProvider? clock = null)
+    {
+        _catalogSource = catalogSource;
+        _tickSource = tickSource;
+        _calendar = calendar;
+        _envelope = scope.Envelope;
+        _band = scope.Band;
+        _runStart = scope.RunStart;
+        _runEnd = scope.RunEnd;
+        _underlying = scope.Underlying;
+        _cleaning = scope.Cleaning;
+        _log = log ?? NullStrategyLogger.Instance;
+        _clock = clock ?? TimeProvider.System;
+        _openInterest = openInterestSource;
+        DeltaBandAudit = new DeltaBandAudit(_log.Warn);
+        HeldExpiryAudit = new HeldExpiryAudit(_log.Warn);
+    }
+
     public DeltaBandAudit DeltaBandAudit { get; }
 
     public HeldExpiryAudit HeldExpiryAudit { get; }

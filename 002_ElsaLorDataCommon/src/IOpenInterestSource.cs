@@ -1,4 +1,3 @@
-using ElsaLor.Core.OptionsData;
 using ElsaLor.Options;
 
 namespace ElsaLor.Data.Common;

@@ -139,7 +139,7 @@ public sealed class SliceAssembler
                       bid is null ? 0 : row.BidSize ?? 0,
                       ask is null ? 0 : row.AskSize ?? 0,
                       pulledQuote ? null : PriceConversion.ToPrice(row.LastPrice)),
-            new Greeks(row.Delta ?? 0m, row.Gamma, row.Theta ?? 0m, row.Vega ?? 0m, row.Rho ?? 0m, row.Iv ?? 0m))
+            new Greeks(row.Delta ?? 0d, row.Gamma, row.Theta ?? 0d, row.Vega ?? 0d, row.Rho ?? 0d, row.Iv ?? 0d))
         {
             OpenInterest = openInterest,
             OpenInterestDeclared = openInterestDeclared,

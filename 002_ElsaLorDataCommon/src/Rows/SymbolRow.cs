@@ -6,4 +6,4 @@ namespace ElsaLor.Data.Common.Rows;
 /// An option row without an expiry, right or strike makes SymbolCatalog throw.
 /// </summary>
 public sealed record SymbolRow(int Id, string Name, SymbolType Type,
-    DateOnly? ExpirationDate, Right? Right, double? Strike);
+    DateOnly? ExpirationDate = null, Right? Right = null, double? Strike = null);

@@ -27,21 +27,21 @@ internal static class TickRowMapper
         // UTC values.
         var ts = new DateTimeOffset(DateTime.SpecifyKind(r.GetFieldValue<DateTime>(0), DateTimeKind.Utc));
         int symbolId = r.GetInt32(1);
-        double? bid = r.IsDBNull(2) ? null : r.GetDouble(2);
-        double? ask = r.IsDBNull(3) ? null : r.GetDouble(3);
+        double? last = r.IsDBNull(2) ? null : r.GetDouble(2);
+        double? bid = r.IsDBNull(3) ? null : r.GetDouble(3);
         int? bidSize = r.IsDBNull(4) ? null : r.GetInt32(4);
-        double? last = r.IsDBNull(5) ? null : r.GetDouble(5);
-        int? lastSize = r.IsDBNull(6) ? null : r.GetInt32(6);
-        // IV, greeks and underlying price come back as float and widen to double; a non-real
-        // column type here would fail the typed read.
-        double? impliedVol = r.IsDBNull(7) ? null : r.GetFieldValue<float>(7);
-        double? delta = r.IsDBNull(8) ? null : r.GetFieldValue<float>(8);
-        double? gamma = r.IsDBNull(9) ? null : r.GetFieldValue<float>(9);
+        double? ask = r.IsDBNull(5) ? null : r.GetDouble(5);
+        int? askSize = r.IsDBNull(6) ? null : r.GetInt32(6);
+        // Greeks and IV come back as float and widen to double; a non-real column type here would
+        // fail the typed read.
+        double? delta = r.IsDBNull(7) ? null : r.GetFieldValue<float>(7);
+        double? gamma = r.IsDBNull(8) ? null : r.GetFieldValue<float>(8);
+        double? vega = r.IsDBNull(9) ? null : r.GetFieldValue<float>(9);
         double? theta = r.IsDBNull(10) ? null : r.GetFieldValue<float>(10);
-        double? vega = r.IsDBNull(11) ? null : r.GetFieldValue<float>(11);
-        double? underlyingPrice = r.IsDBNull(12) ? null : r.GetFieldValue<float>(12);
+        double? rho = r.IsDBNull(11) ? null : r.GetFieldValue<float>(11);
+        double? iv = r.IsDBNull(12) ? null : r.GetFieldValue<float>(12);
 
-        return new TickRow(ts, symbolId, bid, ask, bidSize, last, lastSize,
-            impliedVol, delta, gamma, theta, vega, underlyingPrice);
+        return new TickRow(ts, symbolId, last, bid, bidSize, ask, askSize,
+            delta, gamma, vega, theta, rho, iv);
     }
 }

@@ -21,7 +21,7 @@ public static class TimescaleOptionDataSourceFactory
         TimescaleDataSourceOptions options,
         IExchangeCalendar calendar,
         OptionSelector envelope,
-        OptionSelector band,
+        OptionSelector? band,
         DateOnly runStart,
         DateOnly runEnd,
         IStrategyLogger? log = null)
