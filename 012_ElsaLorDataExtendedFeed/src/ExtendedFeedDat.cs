@@ -100,6 +100,40 @@ public static class FeedCsv
 		}
 	}
 
+	/// <summary>Whether a greeks body holds at least one row after its header.</summary>
+	internal static bool HasGreekRows(ReadOnlySpan<byte> body) => NextRow(ref body, out _) && NextRow(ref body, out _);
+
+	/// <summary>
+	/// Every row of a greeks csv, handed to the sink as it is decoded: the stamp (ET clock time),
+	/// the underlying price, the strike and the right first, and the quote and greeks only for a row
+	/// the sink wants. Columns are found by their header names; an empty field is a null.
+	/// </summary>
+	internal static void ReadGreeks(ReadOnlySpan<byte> body, IFeedGreekSink sink)
+	{
+		if (!NextRow(ref body, out var head))
+			throw new FormatException("Empty response: no header line (wanted the greeks columns).");
+		var header = HeaderIndex(head);
+		int[] at = [.. new[] { "timestamp", "underlying_price", "strike", "right", "bid", "ask", "delta", "theta", "vega", "rho", "iv" }
+			.Select(name => ColumnIndex(header, name))];
+		int need = at.Max() + 1;
+		Span<Range> f = stackalloc Range[need];
+		while (NextRow(ref body, out var line))
+		{
+			if (Split(line, f, need) < need)
+				throw new FormatException($"Greeks row has fewer fields than its header needs: '{Text(line)}'.");
+			var stamp = ParseStamp(Field(line, f[at[0]]));
+			var timestamp = new DateTimeOffset(stamp, Eastern.GetUtcOffset(stamp));
+			var underlying = Num(Field(line, f[at[1]]));
+			var strike = ParseStrike(Field(line, f[at[2]]));
+			var right = ParseRight(Field(line, f[at[3]]));
+			if (!sink.Wants(timestamp, underlying, strike, right))
+				continue;
+			sink.Row(new FeedGreekRow(timestamp, strike, right, Num(Field(line, f[at[4]])), Num(Field(line, f[at[5]])),
+				Num(Field(line, f[at[6]])), Num(Field(line, f[at[7]])), Num(Field(line, f[at[8]])), Num(Field(line, f[at[9]])),
+				Num(Field(line, f[at[10]])), underlying));
+		}
+	}
+
 	/// <summary>The US exchanges clock in New York, whatever DST phase they are in.</summary>
 	private static readonly TimeZoneInfo Eastern = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
 

@@ -71,7 +71,7 @@ public sealed class FeedHistorySource : IHistorySource
         ArgumentNullException.ThrowIfNull(request);
         VolatilityDeclaration.RequireSuppliable(request.Spec);
 
-        var wantBars = request.Spec.Series.HasFlag(HistorySeries.Bars);
+        var wantBars = request.Spec.Series.HasFlag(HistorySeries.UnderlyingBars);
         var wantIv = request.Spec.Series.HasFlag(HistorySeries.AtmIv);
         var wantVix = request.Spec.Series.HasFlag(HistorySeries.Vix);
         var wantWarmup = request.Spec.WarmupDays > 0;
@@ -88,7 +88,7 @@ public sealed class FeedHistorySource : IHistorySource
             // no daily series.
             var daily = (wantBars || wantIv || wantVix)
                 ? await WalkAsync(request, new Wanted(wantBars, wantIv, wantVix), ct)
-                : new StrategyHistory { Source = HistorySource.ExtendedFeed };
+                : new StrategyHistory { Source = HistorySource.Feed };
             var warmup = wantWarmup ? await WalkWarmupAsync(request, ct) : Array.Empty<decimal>();
             return daily with
             {
@@ -174,7 +174,7 @@ public sealed class FeedHistorySource : IHistorySource
             Underlying = DailyBarSeries.Of(tally.Bars),
             AtmIv = DailyValueSeries.Of(tally.Ivs),
             Vix = DailyValueSeries.Of(tally.Vix),
-            Source = HistorySource.ExtendedFeed,
+            Source = HistorySource.Feed,
             Coverage = new HistoryCoverage(request.Spec.LookbackDays, tally.ServedLookback),
         };
     }

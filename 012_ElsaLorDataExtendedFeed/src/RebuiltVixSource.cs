@@ -2,6 +2,7 @@ using ElsaLor.Contracts;
 using ElsaLor.Core.Calendars;
 using ElsaLor.Core.MarketData;
 using ElsaLor.Data.Common;
+using ElsaLor.Options;
 using ElsaLor.Options.Volatility;
 
 namespace ElsaLor.Data.ExtendedFeed;
@@ -50,10 +51,10 @@ public sealed class RebuiltVixSource(
     private readonly IProgress<HistoryFetchProgress>? _progress = progress;
 
     /// <inheritdoc/>
-    public VolatilityOrigin Origin => VolatilityOrigin.ComputedFromChain;
+    public VolatilityOrigin Origin => VolatilityOrigin.Rebuilt;
 
     /// <inheritdoc/>
-    public bool Supports(VolatilityIndex index) => index == VolatilityIndex.Cboe30;
+    public bool Supports(VolatilityIndex index) => index == VolatilityIndex.Vix;
 
     /// <inheritdoc/>
     public async Task<IReadOnlyList<VolatilityReading>> FetchAsync(
@@ -68,7 +69,7 @@ public sealed class RebuiltVixSource(
 
         // An empty index list falls through to here and returns no readings without touching the
         // feed.
-        if (!request.Indices.Contains(VolatilityIndex.Cboe30))
+        if (!request.Indices.Contains(VolatilityIndex.Vix))
         {
             return [];
         }
@@ -168,7 +169,7 @@ public sealed class RebuiltVixSource(
 
             if (ReadBar(chains, expiries, day, bar, time) is { } value)
             {
-                readings.Add(new VolatilityReading(VolatilityIndex.Cboe30, bar, value, VolatilityOrigin.ComputedFromChain));
+                readings.Add(new VolatilityReading(VolatilityIndex.Vix, bar, value, VolatilityOrigin.Rebuilt));
             }
         }
 
