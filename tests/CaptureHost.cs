@@ -4,14 +4,14 @@ using System.Net.Sockets;
 
 namespace ElsaLor.Tests;
 
-/// <summary>A local HTTP listener that answers 200 to every request and keeps each request body.</summary>
+/// <summary>A local HTTP listener that answers every request with one status (200 unless told) and keeps each request body.</summary>
 public sealed class CaptureHost : IDisposable
 {
     readonly HttpListener _listener = new();
     public ConcurrentQueue<string> Bodies { get; } = new();
     public string Url { get; }
 
-    public CaptureHost()
+    public CaptureHost(int status = 200)
     {
         Url = $"http://127.0.0.1:{FreePort()}/";
         _listener.Prefixes.Add(Url);
@@ -24,7 +24,7 @@ public sealed class CaptureHost : IDisposable
                 try { context = await _listener.GetContextAsync(); } catch { return; }
                 using (var reader = new StreamReader(context.Request.InputStream))
                     Bodies.Enqueue(await reader.ReadToEndAsync());
-                context.Response.StatusCode = 200;
+                context.Response.StatusCode = status;
                 context.Response.Close();
             }
         });

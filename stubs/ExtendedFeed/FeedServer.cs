@@ -71,22 +71,20 @@ public sealed class FeedServer : IDisposable
         if (path == "/v3/option/history/open_interest")
             return OpenInterest(Text(q, "symbol"), Text(q, "expiration"), Date(q, "date"));
 
+        if (path is not ("/v3/option/list/strikes" or "/v3/option/list/dates/quote" or "/v3/option/history/greeks/first_order"))
+            return (404, "No such endpoint.");
         var series = SyntheticMarket.Series(Text(q, "symbol"), Date(q, "expiration"));
         if (series is null)
             return (NoData, "No such symbol or expiration.");
-        switch (path)
+        if (path == "/v3/option/list/strikes")
+            return Csv("strike", series.Strikes.Select(s => s.ToString(Inv)));
+        if (path == "/v3/option/list/dates/quote")
         {
-            case "/v3/option/list/strikes":
-                return Csv("strike", series.Strikes.Select(s => s.ToString(Inv)));
-            case "/v3/option/list/dates/quote":
-                var dates = series.QuoteDates();
-                // A caller that reads only the first date is sent only that one.
-                return Csv("date", (request.Headers["X-ElsaLor-Reads"] == "first-date" ? dates.Take(1) : dates).Select(Iso));
-            case "/v3/option/history/greeks/first_order":
-                return Greeks(series, q);
-            default:
-                return (404, "No such endpoint.");
+            var dates = series.QuoteDates();
+            // A caller that reads only the first date is sent only that one.
+            return Csv("date", (request.Headers["X-ElsaLor-Reads"] == "first-date" ? dates.Take(1) : dates).Select(Iso));
         }
+        return Greeks(series, q);
     }
 
     /// <summary>One expiry's greeks on a day, every bar of the interval, filtered as the query asks.</summary>
