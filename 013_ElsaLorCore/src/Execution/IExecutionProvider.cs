@@ -17,8 +17,8 @@ public interface IExecutionProvider
     /// </summary>
     /// <param name="ticket">The open order to modify.</param>
     /// <param name="newNetLimit">The new net limit.</param>
-    /// <returns>The updated order.</returns>
-    Order Modify(OrderTicket ticket, decimal newNetLimit);
+    /// <returns>The updated order, or null when it was not repriced.</returns>
+    Order? Modify(OrderTicket ticket, decimal newNetLimit);
     IReadOnlyList<OrderTicket> GetOpenOrders();
     event Action<Fill> OrderFilled;
     event Action<OrderStatusUpdate> OrderStatusChanged;

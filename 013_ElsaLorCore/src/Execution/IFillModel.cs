@@ -10,7 +10,7 @@ public interface IFillModel
 {
     /// <summary>
     /// Called with the current price snapshot. The outcome, filled or not, is the returned
-    /// FillQuote.
+    /// FillQuote, null when the order does not fill.
     /// </summary>
-    FillQuote TryFill(Order order, IMarketPrices prices);
+    FillQuote? TryFill(Order order, IMarketPrices prices);
 }

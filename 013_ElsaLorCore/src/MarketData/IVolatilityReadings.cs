@@ -5,8 +5,8 @@ namespace ElsaLor.Core.MarketData;
 /// </summary>
 public interface IVolatilityReadings
 {
-    /// <summary>The latest governed reading for an index.</summary>
-    VolatilityReading Latest(VolatilityIndex index);
+    /// <summary>The latest governed reading for an index, or null when there is none yet.</summary>
+    VolatilityReading? Latest(VolatilityIndex index);
 }
 
 /// <summary>Which volatility index a reading is about.</summary>
