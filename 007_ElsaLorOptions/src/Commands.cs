@@ -2,8 +2,8 @@ using ElsaLor.Core.Orders;
 
 namespace ElsaLor.Options;
 
-public sealed record OperatorLeg(Core.Root Root, DateOnly Expiry, decimal Strike,
-                                 Core.Right Right, int SignedQuantity);
+public sealed record OperatorLeg(Root Root, DateOnly Expiry, decimal Strike,
+                                 Right Right, int SignedQuantity);
 
 public abstract record OperatorCommand;
 

@@ -370,7 +370,7 @@ public sealed class OptionStrategyContext : IOptionContext, IStrategyContext
     {
         var caller = _flattening[legs[0].Contract];
         bool refused = legs.Any(l => LastCloseRefused(l.Contract));
-        var spread = _closer.CloseAsOneCombo(caller, legs, notice: !retrying);
+        var spread = _closer.CloseAsOneCombo(caller, legs, warn: !retrying);
         if (spread is not null)
         {
             RegisterCloseOrder(spread, legs.Select(l => l.Contract), caller);
@@ -385,7 +385,7 @@ public sealed class OptionStrategyContext : IOptionContext, IStrategyContext
         {
             if (qty > 0 && shortsLeft) continue; // longs wait for the group's shorts
             bool triedBefore = LastCloseRefused(contract);
-            var ticket = _closer.CloseSingleLeg(caller, contract, qty, notice: !retrying);
+            var ticket = _closer.CloseSingleLeg(caller, contract, qty, warn: !retrying);
             if (ticket is not null)
             {
                 RegisterCloseOrder(ticket, [contract], caller);

@@ -1,5 +1,4 @@
 using ElsaLor.Core.Portfolios;
-using ElsaLor.Core.Quotes;
 
 namespace ElsaLor.Options;
 
@@ -80,7 +79,7 @@ public sealed class PayoffRangeMarkCheck : IBookMarkCheck
                 // Scaled by quantity and multiplier, like the intrinsic values in PayoffRange, so
                 // the two are comparable.
                 value += open[i].Quantity * marks[i] * contract!.Multiplier;
-                if (contract.Right == OptionRight.Call)
+                if (contract.Right == Right.Call)
                     callUnits += open[i].Quantity * contract.Multiplier;
 
                 if (!_points.Contains(contract.Strike))
@@ -100,7 +99,7 @@ public sealed class PayoffRangeMarkCheck : IBookMarkCheck
             for (int i = 0; i < open.Count; i++)
                 if (InGroup(open[i], expiry, out OptionContract? contract))
                 {
-                    decimal intrinsic = contract!.Right == OptionRight.Call
+                    decimal intrinsic = contract!.Right == Right.Call
                         ? Math.Max(settle - contract.Strike, 0m)
                         : Math.Max(contract.Strike - settle, 0m);
 

@@ -113,7 +113,7 @@ public sealed partial class SpreadBuilder
     public Order Day() => Build(TimeInForce.Day);
 
     /// <summary>Build and return the spread's <see cref="Order"/> as a good-till-cancelled order.</summary>
-    public Order Gtc() => Build(TimeInForce.GoodTillCancelled);
+    public Order Gtc() => Build(TimeInForce.Gtc);
 
     /// <summary>Scales a per-contract net by <paramref name="units"/>, or passes a per-order net through;
     /// <c>null</c> stays <c>null</c>.</summary>

@@ -1,6 +1,4 @@
 using System.Linq;
-using ElsaLor.Core.Chains;
-using ElsaLor.Core.Vocabulary;
 
 namespace ElsaLor.Options.Volatility;
 
