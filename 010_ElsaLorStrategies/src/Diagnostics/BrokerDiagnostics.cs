@@ -49,9 +49,9 @@ public sealed class BrokerDiagnostics : OptionStrategyBase
         // can stop the order probes before any order is built.
         _driver = new PhaseDriver([
             new DataPhase(p),
-            new LifecyclePhase("resting", requireFill: true, timeout,
+            new LifecyclePhase("resting", withModify: true, timeout,
                 ctx => DiagnosticOrders.BuildResting(ctx, p)),
-            new LifecyclePhase("combo", requireFill: false, timeout,
+            new LifecyclePhase("combo", withModify: false, timeout,
                 ctx => DiagnosticOrders.BuildCombo(ctx, p)),
             new OrderMatrixPhase(p),
             new RejectionPhase(p),

@@ -32,21 +32,6 @@ public enum CheckOutcome
 public enum PhaseState { Running, Done }
 
 /// <summary>
-/// One step of the canary.
-/// </summary>
-public interface IDiagnosticPhase
-{
-    /// <summary>The checks this phase owns, so a skipped phase can mark them itself.</summary>
-    IReadOnlyList<string> CheckIds { get; }
-
-    /// <summary>Advance the phase once. Called repeatedly until it returns <see cref="PhaseState.Done"/>.</summary>
-    PhaseState Step(IOptionContext ctx, DiagnosticReport report);
-
-    /// <summary>An order update for a ticket this phase submitted.</summary>
-    void OnStatus(OrderStatusUpdate update);
-}
-
-/// <summary>
 /// Where the single option position being tested has got to.
 /// </summary>
 public enum CloseState

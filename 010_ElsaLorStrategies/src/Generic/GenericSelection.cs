@@ -48,7 +48,7 @@ public static class GenericSelection
         switch (select)
         {
             case DeltaSelect d:
-                return chain.ByDelta(right, d.Target, expiry, closest: true);
+                return chain.ByDelta(right, d.Target, expiry);
             case DeltaRangeSelect dr:
                 return InDeltaBand(chain, right, expiry, dr);
             case OffsetFromSpotSelect o:

@@ -151,7 +151,7 @@ public sealed class GenericStrategy : OptionStrategyBase
     {
         // When every leg shares one right, the chain left to select carries only the right the strategy
         // will actually trade.
-        OptionSelector band = universe.AroundSpot(_config.Band.AroundSpotPct);
+        OptionSelector band = universe.AroundSpot(_config.Band.AroundSpotPct / 100m);
         Right[] rights = _config.Groups.SelectMany(g => g.Legs).Select(l => ParseRight(l.Right)).Distinct().ToArray();
         // A mix of rights keeps the whole band. Any right other than "call" counts as a put.
         return rights.Length == 1 ? band.ForRight(rights[0]) : band;

@@ -1,6 +1,5 @@
 using ElsaLor.Core.Indicators;
 using ElsaLor.Core.Instruments;
-using ElsaLor.Core.Quotes;
 using ElsaLor.Core.Strategies;
 using ElsaLor.Options;
 
@@ -46,5 +45,5 @@ public static class PremiumSpreadSelection
     /// A short strike equal to spot counts as out of the money on both sides.
     /// </summary>
     private static bool ShortIsOtm(VerticalSpread s, decimal spot)
-        => s.Right == OptionRight.Call ? s.Short.Strike >= spot : s.Short.Strike <= spot;
+        => s.Right == Right.Call ? s.Short.Strike >= spot : s.Short.Strike <= spot;
 }
