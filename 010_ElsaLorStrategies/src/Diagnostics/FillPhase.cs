@@ -259,7 +259,7 @@ namespace ElsaLor.Strategies.Diagnostics
             // failed.
             bool bought = report.Checks.Any(c => c.Id == "fill.buy" && c.Outcome == CheckOutcome.Pass);
 
-            if (state == CloseState.Filled)
+            if (state == CloseState.Flat)
             {
                 if (bought)
                 {
