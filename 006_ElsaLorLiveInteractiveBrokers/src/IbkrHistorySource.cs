@@ -72,7 +72,7 @@ public sealed class IbkrHistorySource
     {
         ArgumentNullException.ThrowIfNull(spec);
         RequireSuppliable(spec);
-        var wantsUnderlying = spec.Series.HasFlag(HistorySeries.Underlying);
+        var wantsUnderlying = spec.Series.HasFlag(HistorySeries.UnderlyingBars);
         var wantsIv = spec.Series.HasFlag(HistorySeries.AtmIv);
         var wantsVix = spec.Series.HasFlag(HistorySeries.Vix);
         if (!wantsUnderlying && !wantsIv && !wantsVix)
@@ -146,8 +146,8 @@ public sealed class IbkrHistorySource
         var bars = await RequestAsync(new HistoricalDataRequest(
             IbkrContractMapper.UnderlyingContract(_underlying),
             EndDateTime: "",
-            DurationString: $"{warmupDays + (startedInSession ? 1 : 0)} D",
-            BarSizeSetting: "1 min",
+            Duration: $"{warmupDays + (startedInSession ? 1 : 0)} D",
+            BarSize: "1 min",
             WhatToShow: "TRADES",
             UseRth: true,
             // Epoch seconds name an instant.
@@ -182,8 +182,8 @@ public sealed class IbkrHistorySource
         var bars = await RequestAsync(new HistoricalDataRequest(
             contract,
             EndDateTime: "",
-            DurationString: duration,
-            BarSizeSetting: "1 day",
+            Duration: duration,
+            BarSize: "1 day",
             WhatToShow: whatToShow,
             UseRth: true,
             FormatDate: 1), what, ct);

@@ -31,7 +31,7 @@ namespace ElsaLor.Live.InteractiveBrokers;
 ///
 /// <para><b>Refusals.</b> Contracts refused at the line cap are left out of later reconcile passes until a reconnect.</para>
 /// </summary>
-public sealed class IbkrOptionDataSource : IMarketDataSource<OptionMarket> {
+public sealed class IbkrOptionDataSource : IMarketDataSource<OptionMarket>, IAsyncDisposable {
     private readonly ITwsClient _client;
     private readonly IbkrSymbolCatalog _catalog;
     private readonly IbkrOptions _options;
@@ -449,7 +449,7 @@ public sealed class IbkrOptionDataSource : IMarketDataSource<OptionMarket> {
                 // Non-positive or missing prices and other tick kinds produce no reading. The
                 // callback runs outside _gate.
                 if (u.Kind is TickKind.Last && u.Price is { } v && v > 0m)
-                    cboe = new VolatilityReading(Core.MarketData.VolatilityIndex.Vix, tickAt, v, Core.MarketData.VolatilityOrigin.Cboe);
+                    cboe = new VolatilityReading(Core.MarketData.VolatilityIndex.Vix, tickAt, v, Core.MarketData.VolatilityOrigin.Broker);
             } else if (_contractByReqId.TryGetValue(u.ReqId, out var contract) && _table.TryGetValue(contract, out var quote)) {
                 quote.Apply(u);
                 if (u.Kind is TickKind.CallOpenInterest or TickKind.PutOpenInterest)

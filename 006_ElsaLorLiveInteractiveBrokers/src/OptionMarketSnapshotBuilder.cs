@@ -49,7 +49,7 @@ public static class OptionMarketSnapshotBuilder
 
         // Both audits are passed through unchanged; either may be null when no band auditing was
         // requested.
-        var chain = new OptionChain(underlying, quotes, deltaAudit: deltaAudit, trimmedAudit: trimAudit);
+        var chain = new OptionChain(underlying, quotes, audit: deltaAudit, trimAudit: trimAudit);
         // The trading day travels with the chain so the snapshot stays consistent with the session
         // it was built in.
         return new OptionMarket(chain, underlyingInstrument, day);

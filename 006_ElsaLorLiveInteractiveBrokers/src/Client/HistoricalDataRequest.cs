@@ -29,6 +29,13 @@ public sealed record HistoricalBar(
 /// <summary>Historical-data failure reported by an IBKR error.</summary>
 public sealed class IbkrHistoricalDataException : Exception
 {
+    public IbkrHistoricalDataException(int code, string gatewayMessage)
+        : base($"IB error {code}: {gatewayMessage}")
+    {
+        Code = code;
+        GatewayMessage = gatewayMessage;
+    }
+
     /// <summary>The IBKR error code (e.g. 162 pacing violation).</summary>
     public int Code { get; }
 

@@ -1,6 +1,4 @@
-using ElsaLor.Ibkr.Wire.Codec;
 using ElsaLor.Ibkr.Wire.Dtos;
-using ElsaLor.Ibkr.Wire.Messages;
 
 namespace ElsaLor.Live.InteractiveBrokers.Client;
 

@@ -1,5 +1,3 @@
-using ElsaLor.Ibkr.Wire.Message;
-
 namespace ElsaLor.Live.InteractiveBrokers.Client;
 
 /// <summary>

@@ -154,7 +154,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
     // sent the status that would have settled it.
     static bool InFlight(Live l) => !l.Emitted
         && (l.FilledSeen || l.Execs.Count > 0
-            || l.Ticket.Status is OrderStatus.Working or OrderStatus.PartialFill);
+            || l.Ticket.Status is OrderStatus.Submitted or OrderStatus.PartiallyFilled);
 
     /// <summary>
     /// Only records still waiting on the wire contribute their instruments. Booked and retired ones
@@ -229,7 +229,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         _open.Add(ticket);
         _tws.PlaceOrder(id, wireContract, wire);
         // Set after PlaceOrder, so a throwing PlaceOrder leaves the ticket at its initial status.
-        ticket.SetStatus(OrderStatus.Working);
+        ticket.SetStatus(OrderStatus.Submitted);
         return ticket;
     }
 
@@ -298,7 +298,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
     {
         if (_disposed) return;
         foreach (var live in _byIbkrId.Values.Where(
-                     l => l.Ticket.Status is OrderStatus.Working or OrderStatus.PartialFill).ToList())
+                     l => l.Ticket.Status is OrderStatus.Submitted or OrderStatus.PartiallyFilled).ToList())
             Cancel(live.Ticket);
     }
 
@@ -309,7 +309,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         if (!_byIbkrId.TryGetValue(id, out var live)) return null;
         // After a cancel request, a reprice would resubmit an order that is on its way out.
         if (live.CancelRequested) return null; // a cancel crossed this reprice in flight
-        if (ticket.Status is not (OrderStatus.Working or OrderStatus.PartialFill)) return null;
+        if (ticket.Status is not (OrderStatus.Submitted or OrderStatus.PartiallyFilled)) return null;
         if (live.Order.Type != OrderType.Limit)
             throw new InvalidOperationException(
                 $"Only a Limit order can be repriced; this order is {live.Order.Type}.");
@@ -445,10 +445,10 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
     // ApiCancelled or Cancelled arrives.
     static OrderStatus? MapStatus(string s) => s switch
     {
-        "PendingSubmit" or "PreSubmitted" or "Submitted" => OrderStatus.Working,
-        "PartiallyFilled" => OrderStatus.PartialFill,
+        "PendingSubmit" or "PreSubmitted" or "Submitted" => OrderStatus.Submitted,
+        "PartiallyFilled" => OrderStatus.PartiallyFilled,
         "Filled" => OrderStatus.Filled,
-        "ApiCancelled" or "Cancelled" => OrderStatus.Canceled,
+        "ApiCancelled" or "Cancelled" => OrderStatus.Cancelled,
         "Inactive" => OrderStatus.Rejected,
         _ => null,
     };
@@ -464,7 +464,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         // A partial fill on an order still working is not booked until the
         // order ends; warn once per newly filled amount so the gap between the
         // account and the run's positions is visible.
-        if (MapStatus(m.Status) is OrderStatus.Working or OrderStatus.PartialFill
+        if (MapStatus(m.Status) is OrderStatus.Submitted or OrderStatus.PartiallyFilled
             && m.Remaining > 0 && m.Filled > live.ReportedFilled)
         {
             live.ReportedFilled = m.Filled;
@@ -481,7 +481,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         live.Ticket.SetStatus(status);
         OrderStatusChanged?.Invoke(new OrderStatusUpdate(live.Order.Id, status, _clock.GetUtcNow()));
 
-        if (status is OrderStatus.Rejected or OrderStatus.Canceled)
+        if (status is OrderStatus.Rejected or OrderStatus.Cancelled)
         {
             _open.Remove(live.Ticket);
             live.Terminal = true;
@@ -852,7 +852,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
             OrderType = order.Type switch
             {
                 OrderType.Market => "MKT",
-                OrderType.StopMarket => "STP",
+                OrderType.Stop => "STP",
                 OrderType.StopLimit => "STP LMT",
                 _ => "LMT"
             },
@@ -870,7 +870,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
                 RoundToTick(net, TickAt(rules, net)), single) };
         }
 
-        if (order.Type is OrderType.StopMarket or OrderType.StopLimit)
+        if (order.Type is OrderType.Stop or OrderType.StopLimit)
         {
             var stop = PerUnit(order.StopTrigger!.Value, single);
             prototype = prototype with { AuxPrice = (double)Signed(

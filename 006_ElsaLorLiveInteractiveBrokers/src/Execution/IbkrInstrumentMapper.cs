@@ -16,7 +16,7 @@ public static class IbkrInstrumentMapper
     /// An option whose expiry or right could not be read is not mapped: it is reported through
     /// <paramref name="warn"/> and <c>null</c> is returned.
     /// </summary>
-    public static IInstrument Map(
+    public static IInstrument? Map(
         string subject,
         ContractFields contract,
         OptionUnderlying underlying,

@@ -22,7 +22,7 @@ public static partial class LiveRunner
 {
     /// <summary>What the broker is asked to deliver: live data for a real account, delayed otherwise.</summary>
     internal static IbkrMarketDataType RequestedType(BrokerEnvironment environment) =>
-        environment == BrokerEnvironment.Real
+        environment == BrokerEnvironment.Live
             ? IbkrMarketDataType.Live
             : IbkrMarketDataType.Delayed;
 
@@ -202,7 +202,7 @@ public static partial class LiveRunner
 
         // A real run without approval is treated as a caller error, not a user refusal, so it
         // throws InvalidOperationException rather than RunRefusedException.
-        if (options.Environment == BrokerEnvironment.Real && options.Approval is null)
+        if (options.Environment == BrokerEnvironment.Live && options.Approval is null)
             throw new InvalidOperationException("A real-money run must have order approval.");
     }
 

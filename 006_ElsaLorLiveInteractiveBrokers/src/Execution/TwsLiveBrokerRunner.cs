@@ -1,3 +1,6 @@
+using ElsaLor.Contracts;
+using ElsaLor.Core.Strategies;
+
 namespace ElsaLor.Live.InteractiveBrokers.Execution;
 
 /// <summary>

@@ -3,10 +3,10 @@ using System.Threading;
 
 namespace ElsaLor.Live.InteractiveBrokers.Client;
 
-internal sealed class DisposeAction : IDisposable
+internal sealed class PnlSubscription : IDisposable
 {
     private Action? onDispose;
-    public DisposeAction(Action onDispose) => this.onDispose = onDispose;
+    public PnlSubscription(Action onDispose) => this.onDispose = onDispose;
     /// <summary>
     /// Exchange clears the field before invoking, so repeated or concurrent Dispose calls run the
     /// action at most once.
