@@ -142,7 +142,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
 
     /// <summary>
     /// Guardrails run before margin and before the order is recorded. A breach therefore throws
-    /// without registering the order, and a halted run hands back a ticket already marked Refused
+    /// without registering the order, and a halted run hands back a ticket already marked Rejected
     /// without reaching the broker.
     /// </summary>
     public OrderTicket Submit(Order order)
@@ -150,7 +150,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
         if (Halted)
         {
             var refused = new OrderTicket(order.Id);
-            refused.SetStatus(OrderStatus.Refused);
+            refused.SetStatus(OrderStatus.Rejected);
             return refused;
         }
 
@@ -296,15 +296,15 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
         var (positions, unrealized, complete) = MarkOpenPositions(prices);
 
         return new LiveSnapshot(
-            Timestamp: _now,
-            Underlying: prices.Underlying > 0 ? prices.Underlying : null,
+            At: _now,
+            Spot: prices.Underlying > 0 ? prices.Underlying : null,
             Positions: positions,
             Orders: SnapshotOpenOrders(),
             RealizedPnl: _portfolio.RealizedPnl,
             UnrealizedPnl: complete ? unrealized : null,
             Equity: complete ? _portfolio.Equity(prices) : null,
-            Fills: _fills.Count,
-            EquityIsComplete: complete,
+            FillCount: _fills.Count,
+            MarksComplete: complete,
             MarginRequirement: complete ? MarginRequirementOrNull(prices) : null);
     }
 
@@ -1183,7 +1183,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
                       "To start a new run, first deal with the orders left at your broker.";
         _logger.Error(message);
 
-        var alert = new LiveAlert(faulted ? LiveAlertReason.Faulted : LiveAlertReason.Halted, message, left, working);
+        var alert = new LiveAlert(faulted ? LiveAlertReason.Fault : LiveAlertReason.Halt, message, left, working);
         ReportDuringShutdown(() => _onAlert?.Invoke(alert), "the shutdown alert");
     }
 

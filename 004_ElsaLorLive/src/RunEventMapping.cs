@@ -35,8 +35,8 @@ public static class RunEventMapping
     /// </remarks>
     public static FillEvent Fill(Fill fill, int seq) => new(
         OrderId: fill.OrderId.ToString(),
-        TimeUtc: fill.Time.ToString("o"),
-        Net: fill.NetPrice,
+        Time: fill.Time.ToString("o"),
+        NetPrice: fill.NetPrice,
         Commission: fill.Commission,
         Legs: fill.Legs.Select(l => new FillLegDto(
             Symbol(l.Instrument), l.SignedQuantity, l.Price,
@@ -56,7 +56,7 @@ public static class RunEventMapping
     /// in no run.
     /// </remarks>
     public static ExecutionEvent Execution(BrokerExecution execution) => new(
-        ExecutionId: execution.BrokerExecutionId,
+        BrokerExecutionId: execution.BrokerExecutionId,
         BrokerOrderId: execution.BrokerOrderId,
         OrderId: execution.OrderId.ToString(),
         Symbol: execution.Symbol,
@@ -82,7 +82,7 @@ public static class RunEventMapping
     /// trades offline, exactly as a finished backtest does.
     /// </para>
     /// <para>
-    /// <c>id</c> is the literal <c>"live"</c>: one live session per
+    /// <c>mode</c> is the literal <c>"live"</c>: one live session per
     /// store, so there is never a selection to make
     /// (DESIGN.md §20.2).
     /// </para>
@@ -112,34 +112,34 @@ public static class RunEventMapping
         // averages the reduction keeps; the gated curve statistics
         // stay null because a live run has none to state.
         return new ResultEvent(
-            Id: "live",
+            Mode: "live",
             Summary: new ResultSummaryDto(
-                InitialCapital: startingCapital,
-                FinalValue: startingCapital + realizedPnl,
-                NetProfit: realizedPnl,
+                StartingCapital: startingCapital,
+                EndingEquity: startingCapital + realizedPnl,
+                TotalPnl: realizedPnl,
                 MaxDrawdown: m.MaxDrawdown,
                 Sharpe: m.Sharpe,
                 Sortino: m.Sortino,
                 WinRate: m.WinRate,
                 ProfitFactor: ProfitFactorSentinel.Encode(m.ProfitFactor),
-                Trades: extraction.Positions.Count,
-                NetReturn: startingCapital > 0 ? (double)(realizedPnl / startingCapital) : null,
-                Volatility: null, Calmar: null, Ulcer: null,
+                TradeCount: extraction.Positions.Count,
+                TotalReturn: startingCapital > 0 ? (double)(realizedPnl / startingCapital) : null,
+                Cagr: null, Calmar: null, Exposure: null,
                 Expectancy: m.Expectancy,
                 AverageWin: m.AverageWin,
                 AverageLoss: m.AverageLoss,
                 LargestWin: m.LargestWin,
                 LargestLoss: m.LargestLoss,
-                MaxDrawdownPct: 0m,
-                PeakToTrough: 0m,
-                RecoveryFactor: null,
-                BarsWithoutNewHigh: 0,
-                LongestDrawdownBars: 0,
-                Commission: m.TotalCommission,
-                Slippage: 0m,
-                ReturnPercentage: null),
-            ExecutionError: null,
-            LegTradeSeq: links);
+                PeakMargin: 0m,
+                AverageMargin: 0m,
+                MarginUtilization: null,
+                RejectedOrders: 0,
+                MarginDaysSkipped: 0,
+                TotalCommission: m.TotalCommission,
+                TotalSlippage: 0m,
+                CapitalRaisedFrom: null),
+            ArtifactsDir: "",
+            TradeLinks: links);
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ public static class RunEventMapping
     /// </summary>
     public static UnderlyingEvent Underlying(string symbol, DateTimeOffset at, decimal price) => new(
         Symbol: symbol,
-        Cadence: "live",
+        Source: "live",
         Samples: [new UnderlyingSampleDto(at, price)]);
 
     /// <summary>

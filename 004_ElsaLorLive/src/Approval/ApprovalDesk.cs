@@ -187,10 +187,10 @@ internal sealed class ApprovalDesk
     {
         var pricing = ApprovalPricing.Price(order, held, market);
 
-        // PendingSubmit until the broker hears of it: the strategy must not see Submitted for an order the
+        // AwaitingApproval until the broker hears of it: the strategy must not see Submitted for an order the
         // broker does not have.
         var ticket = new OrderTicket(order.Id);
-        ticket.SetStatus(OrderStatus.PendingSubmit);
+        ticket.SetStatus(OrderStatus.AwaitingApproval);
 
         _gate.Add(new ApprovalAction(ApprovalActionKind.Submit, order, role, NewNetLimit: null, pricing));
         _unsent.Add(new Entry(ticket, order, role));
@@ -272,7 +272,7 @@ internal sealed class ApprovalDesk
                 // the entry held and unsent.
                 _unsent.Remove(unsent);
                 unsent.Order = action.Order;
-                // The broker's initial status replaces PendingSubmit on the strategy's own ticket
+                // The broker's initial status replaces AwaitingApproval on the strategy's own ticket
                 // rather than a new ticket.
                 unsent.Ticket.SetStatus(ticket.Status);
                 // Indexer, not Add: a repeated id overwrites instead of throwing.

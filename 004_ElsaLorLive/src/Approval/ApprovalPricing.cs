@@ -119,7 +119,7 @@ public static class ApprovalPricing
             var result = MaxPotentialLoss.Compute(nonZero);
             return result is { } loss
                 ? new MaxLoss(MaxLossKind.Bounded, loss)
-                : new MaxLoss(MaxLossKind.Unbounded);
+                : new MaxLoss(MaxLossKind.Unlimited);
         }
         catch (ArgumentException)
         {

@@ -35,12 +35,11 @@ public sealed class RunEventApprovalSink : IApprovalSink
             results.Select(r => new ApprovalSendResultDto(r.OrderId.ToString(), r.Sent, r.Reason)).ToList()));
 
     /// <summary>
-    /// Market and marketable-limit orders carry no limit worth showing, so the shown limit is null
-    /// for them.
+    /// Market orders carry no limit worth showing, so the shown limit is null for them.
     /// </summary>
     private static decimal? LimitShown(ElsaLor.Core.Orders.Order order) => order.Type switch
     {
-        ElsaLor.Core.Orders.OrderType.Market or ElsaLor.Core.Orders.OrderType.MarketableLimit => null,
+        ElsaLor.Core.Orders.OrderType.Market => null,
         _ => order.NetLimit,
     };
 
@@ -88,6 +87,6 @@ public sealed class RunEventApprovalSink : IApprovalSink
     private static MaxLossDto Loss(MaxLoss loss, PriceBasis? basis) =>
         new(Camel(loss.Kind.ToString()), loss.Dollars, basis.HasValue ? Camel(basis.Value.ToString()) : null);
 
-    // Enum → contract-codec wire name: camelCase both halves ("marketableLimit", "notCalculated").
+    // Enum → contract-codec wire name: camelCase both halves ("stopLimit", "notCalculated").
     private static string Camel(string name) => char.ToLowerInvariant(name[0]) + name[1..];
 }
