@@ -35,7 +35,7 @@ public static partial class LiveRunner
     /// </para>
     /// </summary>
     internal static IbkrOptions BuildIbkrOptions(
-        OptionSelector envelope, OptionSelector band,
+        OptionSelector envelope, OptionSelector? band,
         LiveEngineOptions options, string brokerName, int allowance,
         bool openInterest = false, bool streamVix = false) => new()
     {
