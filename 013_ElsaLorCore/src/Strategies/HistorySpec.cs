@@ -31,6 +31,6 @@ public sealed record HistorySpec
                 $"DefineHistory declared {LookbackDays} lookback day(s) and {WarmupDays} warm-up day(s); neither may be negative.");
         if (Series != HistorySeries.None && LookbackDays == 0)
             throw new RunRefusedException("InvalidHistorySpec",
-                $"DefineHistory asked for {Series} over 0 days; declare at least one lookback day, for example HistorySpec.Of(20, {Series}).");
+                $"DefineHistory asked for {Series} over 0 days; declare at least one lookback day in HistorySpec.Of.");
     }
 }
