@@ -19,8 +19,8 @@ public static class IbkrContractMapper
     /// <exception cref="ArgumentOutOfRangeException">For an asset class this mapping has no security type for.</exception>
     public static string SecType(OptionUnderlying underlying) => underlying.AssetClass switch
     {
-        UnderlyingAssetClass.EquityIndex => "IND",
-        UnderlyingAssetClass.CommonStock => "STK",
+        UnderlyingAssetClass.Index => "IND",
+        UnderlyingAssetClass.Equity => "STK",
         _ => throw new ArgumentOutOfRangeException(nameof(underlying), underlying.AssetClass, "No IBKR security type for this asset class."),
     };
 
@@ -42,7 +42,7 @@ public static class IbkrContractMapper
     /// </summary>
     /// <exception cref="ArgumentException">For any underlying that is not a common stock.</exception>
     public static WireContract EquityOrderContract(OptionUnderlying underlying, int conId = 0) =>
-        underlying.AssetClass is not UnderlyingAssetClass.CommonStock
+        underlying.AssetClass is not UnderlyingAssetClass.Equity
             ? throw new ArgumentException($"{underlying.Symbol} is an index; there is no share to trade.", nameof(underlying))
             : new WireContract
             {

@@ -1,8 +1,11 @@
 using ElsaLor.Contracts;
+using ElsaLor.Core.Calendars;
 using ElsaLor.Core.Instruments;
 using ElsaLor.Core.Strategies;
+using ElsaLor.Live.InteractiveBrokers.Client;
 using ElsaLor.Live.Reconciliation;
 using ElsaLor.Options;
+using ElsaLor.Options.Margin;
 
 namespace ElsaLor.Live.InteractiveBrokers.Execution;
 
@@ -19,7 +22,7 @@ public static partial class LiveRunner
         string brokerName, CancellationToken ct)
     {
         var clock = TimeProvider.System;
-        var calendar = new UsCboeOptionsCalendar();
+        IExchangeCalendar calendar = new UsCboeOptionsCalendar();
         var today = calendar.TradingDayOf(clock.GetUtcNow());
         var connection = IbkrConnectionResolver.Resolve(options.SettingsJson);
         var allowance = IbkrLineBudget.ResolveAllowance(options.SettingsJson);
