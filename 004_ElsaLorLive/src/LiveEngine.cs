@@ -252,7 +252,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
     /// <summary>
     /// Before the first slice there is no market time yet, so the plot carries no timestamp.
     /// </summary>
-    public void Plot(string name, decimal? value) => _plots.Plot(name, value, when: _started ? _now : null);
+    public void Plot(string name, decimal? value) => _plots.Plot(name, value, now: _started ? _now : null);
     public IIndicatorRegistry Indicators => _indicators;
 
     /// <summary>
@@ -847,7 +847,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
                     LiquidateDelivered(assigned, notice);
                     break;
 
-                case AssignmentAction.StopStrategy:
+                case AssignmentAction.HaltAndFlatten:
                     Fault(new InvalidOperationException(
                         $"{assigned.Option.Symbol} was assigned and the strategy asked to stop. " +
                         $"The run stops and closes nothing, so {assigned.DeliveredQuantity} "
@@ -918,7 +918,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
     {
         var correction = new Fill(
             Guid.NewGuid(), _now, [new LegFill(instrument, signedQuantity, price)],
-            Cash: signedQuantity * price, Commission: 0m) { Origin = origin };
+            NetPrice: signedQuantity * price, Commission: 0m) { Origin = origin };
         DeliverFill(correction, strategy, ctx);
     }
 
