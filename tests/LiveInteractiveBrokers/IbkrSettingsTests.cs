@@ -1,0 +1,26 @@
+using ElsaLor.Live.Hosting;
+using ElsaLor.Live.InteractiveBrokers;
+
+namespace ElsaLor.Tests.LiveInteractiveBrokers;
+
+public class IbkrSettingsTests
+{
+    [Theory]
+    [InlineData("ibkr")]
+    [InlineData("lynx")]
+    public void The_plugin_loader_finds_the_runner_by_broker_name(string broker) =>
+        Assert.Equal(broker, LiveBrokerPluginLoader.TryLoad(broker)?.BrokerType);
+
+    [Fact]
+    public void Connection_and_line_budget_come_from_the_settings_document()
+    {
+        const string json = """{"host":" CHANGE_ME ","port":4001,"clientId":9,"accountId":"DU123","marketDataLines":200}""";
+        Assert.Equal(new IbkrConnectionOptions("127.0.0.1", 4001, 9, "DU123"), IbkrConnectionResolver.Resolve(json));
+        Assert.Equal(200, IbkrLineBudget.ResolveAllowance(json));
+        Assert.Equal(189, IbkrLineBudget.ForAllowance(200));
+
+        Assert.Equal(new IbkrConnectionOptions("127.0.0.1", 4002, 1, null), IbkrConnectionResolver.Resolve(" "));
+        Assert.Equal(IbkrLineBudget.DefaultAllowance, IbkrLineBudget.ResolveAllowance("{}"));
+        Assert.Throws<ArgumentException>(() => IbkrConnectionResolver.Resolve("""{"port":"4002"}"""));
+    }
+}
