@@ -16,7 +16,7 @@ public sealed class ApprovalInbox(TimeProvider? clock = null)
         _answers.TryAdd(approvalId, (decision, _clock.GetUtcNow()));
 
     /// <summary>Takes the answer to a prompt, if one has arrived.</summary>
-    public bool TryTake(Guid approvalId, out ApprovalDecision decision, out DateTimeOffset receivedAt)
+    internal bool TryTake(Guid approvalId, out ApprovalDecision decision, out DateTimeOffset receivedAt)
     {
         var found = _answers.TryRemove(approvalId, out var answer);
         (decision, receivedAt) = answer;
