@@ -1,0 +1,38 @@
+using System.Text.Json;
+using ElsaLor.Options;
+using ElsaLor.Strategies.Generic;
+
+namespace ElsaLor.Tests.Strategies;
+
+public class GenericStrategyBacktestTests
+{
+    [Fact]
+    public async Task A_schedule_entry_opens_its_vertical_at_the_set_time()
+    {
+        var config = GenericStrategyConfig.FromJson(JsonDocument.Parse("""
+            {
+              "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
+              "band": { "aroundSpotPct": 2 },
+              "entry": { "mode": "schedule", "timesEt": ["10:00"] },
+              "groups": [ {
+                "legs": [
+                  { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
+                  { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
+                ],
+                "entryLimit": { "kind": "natural", "minCredit": 0.5 },
+                "sizing": { "mode": "fixed", "contracts": 2 }
+              } ]
+            }
+            """).RootElement);
+        var strategy = new GenericStrategy(config);
+
+        var result = await OptionDay.RunAsync(strategy);
+
+        // The band is a fraction of spot: 2 percent of 5250 either side.
+        Assert.Equal(0.02m, strategy.DefineBand(strategy.DefineUniverse()).SpotPct);
+        var fill = Assert.Single(result.Fills);
+        Assert.InRange(fill.Time, OptionDay.At(10, 0), OptionDay.At(10, 1));
+        Assert.Equal([(5220m, 2), (5230m, -2)],
+            fill.Legs.Select(l => (((OptionContract)l.Instrument).Strike, l.SignedQuantity)).Order());
+    }
+}
