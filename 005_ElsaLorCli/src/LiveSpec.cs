@@ -122,7 +122,7 @@ public sealed class LiveSpec
     public LiveEngineOptions ToEngineOptions(
         string settingsJson,
         string strategyType,
-        BrokerSecret secret,
+        BrokerSecret? secret,
         ApprovalInbox inbox,
         EconomicEventSet? economicEvents = null)
     {

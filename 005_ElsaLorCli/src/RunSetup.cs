@@ -11,4 +11,4 @@ internal sealed record RunSetup(
     RunSpec Spec,
     StrategyBinding Binding,
     UsCboeOptionsCalendar Calendar,
-    EconomicEventSet EconomicEvents);
+    EconomicEventSet? EconomicEvents);

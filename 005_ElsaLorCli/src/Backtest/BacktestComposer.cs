@@ -79,7 +79,7 @@ public static class BacktestComposer
 /// and the resolved VIX source.
 /// </summary>
 public sealed record MarketDataConnection(
-    string ConnectionString, string FeedUrl, ElsaLor.Cli.Configuration.VixSourceKind VixSource);
+    string ConnectionString, string? FeedUrl, ElsaLor.Cli.Configuration.VixSourceKind VixSource);
 
 /// <summary>The HTTP-service feed source: the options for <see cref="ExtendedFeedDataSource"/>.</summary>
 public sealed record FeedSource(FeedOptions Options);

@@ -61,7 +61,7 @@ public static class BacktestRunner
             log.Warn($"{dataOptions.Underlying.Symbol} options are American-style. Short legs are assigned when the bid falls to or below intrinsic value, checked at each session close. Dividend-driven early exercise is only caught once the market prices it into the bid (there is no dividend calendar here), and assigned stock is settled in cash at intrinsic rather than held overnight. Each assignment before expiry asks the strategy's OnAssignment what to do; the inherited answer, HaltAndFlatten, stops the strategy for the rest of the run, as it ends a live one.");
         }
 
-        var marketDataSource = spec.MarketDataSource.Value;
+        var marketDataSource = spec.MarketDataSource ?? BacktestSpec.DefaultMarketDataSource;
         var history = strategy.DefineHistory();
         history.Validate();
 

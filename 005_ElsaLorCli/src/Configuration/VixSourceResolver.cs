@@ -1,18 +1,6 @@
 namespace ElsaLor.Cli.Configuration;
 
 /// <summary>
-/// Which VIX-series history the backtest reads.
-/// </summary>
-public enum VixSourceKind
-{
-    /// <summary>Every ingested row of the series, as ingested.</summary>
-    Raw,
-
-    /// <summary>The rebuilt series.</summary>
-    Rebuilt,
-}
-
-/// <summary>
 /// Resolves the VIX source. The <c>ELSALOR_VIX_SOURCE</c> environment variable wins,
 /// then the repo-root <c>.env</c>, and otherwise the default
 /// (<see cref="VixSourceKind.Rebuilt"/>). Sibling of <see cref="ConnectionStringResolver"/>.

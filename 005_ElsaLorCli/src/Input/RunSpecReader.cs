@@ -144,30 +144,28 @@ public static class RunSpecReader
     private static BacktestSpec ReadBacktest(IConfigurationSection s)
     {
         IConfigurationSection data = s.GetSection("data");
+        // The parser only runs when the key is present. Absent means null, not a default kind.
+        string? mds = s["marketDataSource"];
         var backtest = new BacktestSpec
         {
             Start = s["start"] ?? "",
             End = s["end"] ?? "",
             StartingCapital = s.GetValue("startingCapital", 100_000m),
             FitStartingCapital = s.GetValue("fitStartingCapital", false),
+
+            // Absent fillModel or commission sections fall back to these named built-ins, with no
+            // settings keys.
+            FillModel = s.GetSection("fillModel").Exists() ? ReadComponent(s.GetSection("fillModel")) : new ComponentSpec("MarketableLimit", EmptySection),
+            Commission = s.GetSection("commission").Exists() ? ReadComponent(s.GetSection("commission")) : new ComponentSpec("PerContract", EmptySection),
+
+            // `underlying` is the OPTIONAL exchange descriptor. When it is absent, the
+            // spot-inferred default applies. When it is present, it is validated up front.
+            Underlying = ReadUnderlying(data),
+
+            OutputDir = s["outputDir"],
+            MarketDataSource = mds is null ? null : MarketDataSourceKindParser.Parse(mds),
+            QuoteCleaning = ReadQuoteCleaning(s),
         };
-
-        // Absent fillModel or commission sections fall back to these named built-ins, with no
-        // settings keys.
-        backtest.FillModel = s.GetSection("fillModel").Exists() ? ReadComponent(s.GetSection("fillModel")) : new ComponentSpec("MarketableLimit", EmptySection);
-        backtest.Commission = s.GetSection("commission").Exists() ? ReadComponent(s.GetSection("commission")) : new ComponentSpec("PerContract", EmptySection);
-
-        // `underlying` is the OPTIONAL exchange descriptor. When it is absent, the
-        // spot-inferred default applies. When it is present, it is validated up front.
-        backtest.Underlying = ReadUnderlying(data);
-
-        backtest.OutputDir = s["outputDir"];
-
-        // The parser only runs when the key is present. Absent means null, not a default kind.
-        string? mds = s["marketDataSource"];
-        backtest.MarketDataSource = mds is null ? null : MarketDataSourceKindParser.Parse(mds);
-
-        backtest.QuoteCleaning = ReadQuoteCleaning(s);
         return backtest;
     }
 
@@ -238,10 +236,10 @@ public static class RunSpecReader
             CatalogExchange: exchange,
             BrokerExchange: section["brokerExchange"] ?? exchange,   // a missing venue == the catalog's venue
             Currency: section["currency"] ?? "USD",
-            Multiplier: section.GetValue("optionMultiplier", 100m),
-            StrikeIncrement: section.GetValue("strikeTick", 0.5m),
+            OptionMultiplier: section.GetValue("optionMultiplier", 100m),
+            StrikeTick: section.GetValue("strikeTick", 0.5m),
             Roots: roots.Select(r => new Root(r.ToUpperInvariant())).ToArray(),
-            ExerciseStyle: RequiredEnum<ExerciseStyle>(section, "exerciseStyle"),
+            Exercise: RequiredEnum<ExerciseStyle>(section, "exerciseStyle"),
             Settlement: RequiredEnum<SettlementKind>(section, "settlement"),
             AssetClass: RequiredEnum<UnderlyingAssetClass>(section, "assetClass"));
     }
@@ -262,18 +260,21 @@ public static class RunSpecReader
 
     private static LiveSpec ReadLive(IConfigurationSection s)
     {
-        var live = new LiveSpec { Broker = ReadComponent(s.GetSection("broker")) };
-        // Unlike the underlying enums, a missing or unrecognised environment gives null here
-        // instead of throwing.
-        live.Environment = Enum.TryParse<BrokerEnvironment>(
-            s.GetSection("broker")["environment"], ignoreCase: true, out var env) ? env : null;
-        live.Limits = s.GetSection("limits").Exists()
-            ? s.GetSection("limits").Get<LiveLimitsSpec>()
-            : null;
-        live.AdoptExistingPositions = s.GetValue("adoptExistingPositions", false);
-        live.Approval = s.GetSection("approval").Exists()
-            ? s.GetSection("approval").Get<LiveApprovalSpec>()
-            : null;
+        var live = new LiveSpec
+        {
+            Broker = ReadComponent(s.GetSection("broker")),
+            // Unlike the underlying enums, a missing or unrecognised environment gives null here
+            // instead of throwing.
+            Environment = Enum.TryParse<BrokerEnvironment>(
+                s.GetSection("broker")["environment"], ignoreCase: true, out var env) ? env : null,
+            Limits = s.GetSection("limits").Exists()
+                ? s.GetSection("limits").Get<LiveLimitsSpec>()
+                : null,
+            AdoptExistingPositions = s.GetValue("adoptExistingPositions", false),
+            Approval = s.GetSection("approval").Exists()
+                ? s.GetSection("approval").Get<LiveApprovalSpec>()
+                : null,
+        };
         return live;
     }
 

@@ -18,6 +18,8 @@ public sealed class EventWriter : IRunEventSink
         // Serialize through the runtime type so every member of the concrete event survives the trip.
         var type = evt.GetType();
         // Serializing as object would drop members that exist only on the derived type.
-        _out.WriteLine(JsonSerializer.Serialize(evt, type, JsonDefaults.CamelCase));
+        // Live events arrive from broker threads as well as the engine's: one line at a time.
+        var line = JsonSerializer.Serialize(evt, type, JsonDefaults.CamelCase);
+        lock (_out) _out.WriteLine(line);
     }
 }
