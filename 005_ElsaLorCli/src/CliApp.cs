@@ -33,19 +33,19 @@ public static class CliApp
 {
     public static async Task<int> RunAsync(string[] args, TextReader stdin, TextWriter stdout, TextWriter stderr)
     {
-        if (args.Length > 0 && args[0] == "compile")
-        {
-            var result = new StrategyCompiler().Check(RunSpecReader.ReadCompileInput(args, stdin));
-            await stdout.WriteLineAsync(JsonSerializer.Serialize(result, JsonDefaults.CamelCase));
-            return 0;
-        }
-
         var events = new EventWriter(stdout);
         var log = new StderrLogger(stderr);
         var (token, registration) = LiveStopSignal.LinkedToken(CancellationToken.None);
         RunSpec? spec = null;
         try
         {
+            if (args.Length > 0 && args[0] == "compile")
+            {
+                var result = new StrategyCompiler().Check(RunSpecReader.ReadCompileInput(args, stdin));
+                await stdout.WriteLineAsync(JsonSerializer.Serialize(result, JsonDefaults.CamelCase));
+                return 0;
+            }
+
             spec = RunSpecReader.ParseJson(RunSpecReader.ReadSpecText(args, stdin));
             var binding = StrategyRegistry.Create(spec.Strategy);
             StrategyRegistry.RequireEconomicEvents(binding, spec);
@@ -55,7 +55,7 @@ public static class CliApp
                 ? await BacktestAsync(setup, args, events, log, token)
                 : await LiveAsync(setup, stdin, events, log, stderr, token);
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or JsonException)
         {
             events.Write(ErrorEvent.For(2, ex));
             return 2;
@@ -139,9 +139,12 @@ public static class CliApp
         var options = live.ToEngineOptions(settings, spec.Strategy.Type, secret, inbox, economicEvents)
             with { StopRequest = stopRequest };
 
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var control = LiveControlChannel.RunAsync(stdin, stopRequest, binding.Strategy as IOperatorOrderSink,
-            live.Approval is null ? null : inbox, cts.Cancel, stderr, cts.Token);
+        // The channel reads on a thread of its own: a console read blocks its caller and does not
+        // stop when cancelled, so the run ends without waiting for it (and the source stays
+        // undisposed for a late stop).
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _ = Task.Run(() => LiveControlChannel.RunAsync(stdin, stopRequest, binding.Strategy as IOperatorOrderSink,
+            live.Approval is null ? null : inbox, cts.Cancel, stderr, cts.Token));
         try
         {
             return await runner.RunAsync(binding.Strategy, options, events, log, cts.Token);
@@ -149,7 +152,6 @@ public static class CliApp
         finally
         {
             cts.Cancel();
-            try { await control; } catch (OperationCanceledException) { }
         }
     }
 

@@ -126,9 +126,9 @@ public static class BacktestRunner
         // null when the run does not want the feed, or declares no VIX series.
         IVolatilityIndexSource? volatilitySource = null;
         if (feedClient is not null
-            && (history.Series.HasFlag(HistorySeries.SpyDailyVolatility)
-                || history.Series.HasFlag(HistorySeries.Vix1Dhr)
-                || history.Series.HasFlag(HistorySeries.Vix9d)))
+            && (history.Series.HasFlag(HistorySeries.Vix)
+                || history.Series.HasFlag(HistorySeries.Vix9D)
+                || history.Series.HasFlag(HistorySeries.Vix3M)))
         {
             // Fail fast: the index declared in DefineHistory must have a configured source before
             // the data call fetches anything it would then have nowhere to use.
@@ -343,9 +343,9 @@ public static class BacktestRunner
     {
         VolatilityOrigin.Rebuilt =>
             $"VIX readings are EvdeVel's rebuilt VIX, computed from SPX options with Cboe's published method, one reading an hour from {RebuiltVixSource.FirstReadingEt.ToString("HH:mm", CultureInfo.InvariantCulture)} to {RebuiltVixSource.LastReadingEt.ToString("HH:mm", CultureInfo.InvariantCulture)} ET. Small differences from Cboe's published VIX are expected.",
-        VolatilityOrigin.VendorIndex =>
+        VolatilityOrigin.Vendor =>
             "VIX readings come from the market data vendor's own index feed.",
-        VolatilityOrigin.BrokerIndex =>
+        VolatilityOrigin.Broker =>
             "VIX readings come from the broker's own index feed.",
         _ => throw new ArgumentOutOfRangeException(nameof(origin), origin, "Unknown VIX origin.")
     };
