@@ -35,11 +35,13 @@ public sealed class RunEventApprovalSink : IApprovalSink
             results.Select(r => new ApprovalSendResultDto(r.OrderId.ToString(), r.Sent, r.Reason)).ToList()));
 
     /// <summary>
-    /// Market orders carry no limit worth showing, so the shown limit is null for them.
+    /// Market and marketable-limit orders carry no limit worth showing, so the shown limit is null
+    /// for them.
     /// </summary>
     private static decimal? LimitShown(ElsaLor.Core.Orders.Order order) => order.Type switch
     {
         ElsaLor.Core.Orders.OrderType.Market => null,
+        _ when order.Marketable => null,
         _ => order.NetLimit,
     };
 
