@@ -6,9 +6,6 @@ namespace ElsaLor.Core.Indicators;
 /// <summary>Which field of which instrument's quote feeds an indicator.</summary>
 public sealed record PriceSource(IInstrument Instrument, PriceField Field)
 {
-    public static PriceSource Bid(IInstrument instrument) => new(instrument, PriceField.Bid);
-    public static PriceSource Ask(IInstrument instrument) => new(instrument, PriceField.Ask);
-    public static PriceSource Mid(IInstrument instrument) => new(instrument, PriceField.Mid);
     public static PriceSource Last(IInstrument instrument) => new(instrument, PriceField.Last);
 
     /// <summary>The field's value in <paramref name="quote"/>, or null when the quote lacks it.</summary>
