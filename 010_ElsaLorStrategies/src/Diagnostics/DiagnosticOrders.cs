@@ -135,35 +135,35 @@ public static class DiagnosticOrders
     /// bought, the lower sold.
     /// </summary>
     public static (Order? Order, OptionContract? High, OptionContract? Low, string? Reason) BuildMarketableDebitVertical(
-        IOptionContext ctx)
-    {
-        var best = Neighbours(ctx.Chain, Right.Put)
-            .Select(n => (n.High, n.Low, Debit: n.High.Ask!.Value - n.Low.Bid!.Value))
-            .Where(v => v.Debit > 0m)
-            .OrderBy(v => v.Debit)
-            .FirstOrDefault();
-        if (best.High is null)
-            return (null, null, null, NoPutPair + " at a debit");
-        var order = new SpreadBuilder().Buy(best.High.Contract).Sell(best.Low.Contract).ForDebit(best.Debit).Day();
-        return (order, best.High.Contract, best.Low.Contract, null);
-    }
+        IOptionContext ctx) =>
+        MarketableVertical(ctx, n => n.High.Ask!.Value - n.Low.Bid!.Value, " at a debit",
+            (high, low, debit) => new SpreadBuilder().Buy(high).Sell(low).ForDebit(debit));
 
     /// <summary>
     /// The put vertical with the smallest positive natural credit, sold at it: the higher strike
     /// sold, the lower bought.
     /// </summary>
     public static (Order? Order, OptionContract? High, OptionContract? Low, string? Reason) BuildMarketableCreditVertical(
-        IOptionContext ctx)
+        IOptionContext ctx) =>
+        MarketableVertical(ctx, n => n.High.Bid!.Value - n.Low.Ask!.Value, " for a credit",
+            (high, low, credit) => new SpreadBuilder().Sell(high).Buy(low).ForCredit(credit));
+
+    /// <summary>
+    /// The neighbouring put pair whose <paramref name="natural"/> net is the smallest positive one,
+    /// as the day order <paramref name="spread"/> prices at that net.
+    /// </summary>
+    private static (Order? Order, OptionContract? High, OptionContract? Low, string? Reason) MarketableVertical(
+        IOptionContext ctx, Func<(OptionQuote Low, OptionQuote High), decimal> natural, string missing,
+        Func<OptionContract, OptionContract, decimal, SpreadBuilder> spread)
     {
         var best = Neighbours(ctx.Chain, Right.Put)
-            .Select(n => (n.High, n.Low, Credit: n.High.Bid!.Value - n.Low.Ask!.Value))
-            .Where(v => v.Credit > 0m)
-            .OrderBy(v => v.Credit)
+            .Select(n => (n.High, n.Low, Net: natural(n)))
+            .Where(v => v.Net > 0m)
+            .OrderBy(v => v.Net)
             .FirstOrDefault();
         if (best.High is null)
-            return (null, null, null, NoPutPair + " for a credit");
-        var order = new SpreadBuilder().Sell(best.High.Contract).Buy(best.Low.Contract).ForCredit(best.Credit).Day();
-        return (order, best.High.Contract, best.Low.Contract, null);
+            return (null, null, null, NoPutPair + missing);
+        return (spread(best.High.Contract, best.Low.Contract, best.Net).Day(), best.High.Contract, best.Low.Contract, null);
     }
 
     /// <summary>
