@@ -142,10 +142,10 @@ public static class LiveControlChannel
 
                 var answer = TryReadApprovalAnswer(line);
 
-                if (answer is not null)
-                    approvals.Post(answer.Value.Id, answer.Value.Decision);
-                else
+                if (answer is null)
                     await stderr.WriteLineAsync($"ignoring malformed approvalAnswer command: {line}");
+                else if (!approvals.Post(answer.Value.Id, answer.Value.Decision))
+                    await stderr.WriteLineAsync($"ignoring approvalAnswer: no approval {answer.Value.Id} was asked");
 
                 return false;
             }

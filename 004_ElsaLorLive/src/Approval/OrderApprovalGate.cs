@@ -135,6 +135,7 @@ internal sealed class OrderApprovalGate(OrderApproval settings, IApprovalSink si
     private void Ask(ApprovalPrompt prompt)
     {
         _open.Add(prompt);
+        settings.Inbox.Asked(prompt.ApprovalId);
         sink.Requested(prompt);
     }
 
