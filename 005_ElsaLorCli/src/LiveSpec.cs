@@ -1,3 +1,4 @@
+using ElsaLor.Contracts;
 using ElsaLor.Core.Calendars;
 using ElsaLor.Live;
 using ElsaLor.Live.Approval;
@@ -101,18 +102,18 @@ public sealed class LiveSpec
 
         // The bounds are inclusive: 10 and 300 pass, 9 and 301 do not. A present block without the
         // field reads as 0 and is refused. This applies on paper too.
-        if (Approval is { TimeoutSeconds: < 10 or > 300 })
+        if (Approval is { TimeoutSeconds: < OrderApprovalTimeout.MinSeconds or > OrderApprovalTimeout.MaxSeconds })
         {
             throw new ArgumentException(
-                "live.approval.timeoutSeconds must be between 10 "
-                + "and 300.");
+                $"live.approval.timeoutSeconds must be between {OrderApprovalTimeout.MinSeconds} "
+                + $"and {OrderApprovalTimeout.MaxSeconds}.");
         }
     }
 
     /// <summary>
     /// Builds the hosted engine's options from this block plus the run's already-
     /// validated settings and the resolved secret. <paramref name="settingsJson"/> is
-    /// the strategy settings section serialized by the caller.
+    /// the broker settings document (<see cref="BrokerCredentials"/>).
     /// </summary>
     /// <param name="economicEvents">
     /// The scheduled economic events a deployment ships, or <see langword="null"/>
