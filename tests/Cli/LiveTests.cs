@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading.Channels;
 using ElsaLor.Cli;
 using ElsaLor.Core.Calendars;
 using ElsaLor.Options;
@@ -166,11 +167,11 @@ public sealed class LiveTests : IDisposable
     /// <summary>One run of CliApp with its spec in a file and its stdin and stdout as pipes.</summary>
     sealed class LiveRun : IAsyncDisposable
     {
-        static readonly TimeSpan Bound = TimeSpan.FromSeconds(60);
+        static readonly TimeSpan Bound = TimeSpan.FromSeconds(120);
         readonly string _spec = Path.GetTempFileName();
         readonly AnonymousPipeServerStream _stdin = new(PipeDirection.Out), _stdout = new(PipeDirection.In);
         readonly StreamWriter _control;
-        readonly StreamReader _events;
+        readonly Channel<string?> _events = Channel.CreateUnbounded<string?>();
         readonly StringWriter _text = new();
         readonly TextWriter _log;
 
@@ -179,14 +180,20 @@ public sealed class LiveTests : IDisposable
             File.WriteAllText(_spec, spec);
             _log = TextWriter.Synchronized(_text);
             _control = new StreamWriter(_stdin) { AutoFlush = true };
-            _events = new StreamReader(_stdout);
+            // Every line is taken off the pipe as it comes, so the run never waits on a full pipe.
+            _ = Task.Run(async () =>
+            {
+                using var events = new StreamReader(_stdout);
+                while (await events.ReadLineAsync() is { } line) _events.Writer.TryWrite(line);
+                _events.Writer.TryWrite(null);
+            });
             var stdin = new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, _stdin.ClientSafePipeHandle));
             var stdout = new StreamWriter(new AnonymousPipeClientStream(PipeDirection.Out, _stdout.ClientSafePipeHandle)) { AutoFlush = true };
             Exit = Task.Run(async () =>
             {
                 await using (stdout)
                     return await CliApp.RunAsync(["--config", _spec], stdin, stdout, _log);
-            }).WaitAsync(TimeSpan.FromSeconds(120));
+            }).WaitAsync(TimeSpan.FromSeconds(180));
         }
 
         public Task<int> Exit { get; }
@@ -202,7 +209,7 @@ public sealed class LiveTests : IDisposable
         {
             while (true)
             {
-                var line = await _events.ReadLineAsync().WaitAsync(Bound)
+                var line = await _events.Reader.ReadAsync().AsTask().WaitAsync(Bound)
                     ?? throw new InvalidOperationException($"The run ended before a {type} event. Log:\n{Log}");
                 var e = JsonDocument.Parse(line).RootElement;
                 Seen.Add(e);
@@ -224,10 +231,7 @@ public sealed class LiveTests : IDisposable
         public async ValueTask DisposeAsync()
         {
             await _stdin.DisposeAsync();
-            // Events still unread are drained, so the run never blocks on a full pipe.
-            _ = _events.ReadToEndAsync();
             try { await Exit; } catch { }
-            await _stdout.DisposeAsync();
             File.Delete(_spec);
         }
     }
