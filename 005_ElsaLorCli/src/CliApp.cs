@@ -108,7 +108,7 @@ public static class CliApp
         var r = outcome.Result;
         var extraction = TradeExtractor.Extract(r.Fills);
         var zone = TimeZoneInfo.FindSystemTimeZoneById(zoneId);
-        foreach (var fill in FillEventMapper.From(r.Fills, extraction.LegTradeSeq).Select((f, i) => f with { Seq = i }))
+        foreach (var fill in FillEventMapper.From(r.Fills, extraction.LegTradeSeq))
             events.Write(fill);
         foreach (var plot in PlotEventMapper.From(r.Plots, r.Fills, zone))
             events.Write(plot);

@@ -82,4 +82,4 @@ public sealed record MarketDataConnection(
     string ConnectionString, string? FeedUrl, ElsaLor.Cli.Configuration.VixSourceKind VixSource);
 
 /// <summary>The HTTP-service feed source: the options for <see cref="ExtendedFeedDataSource"/>.</summary>
-public sealed record FeedSource(FeedOptions Options);
+public sealed record FeedSource(FeedOptions? Options);

@@ -15,7 +15,7 @@ public sealed record BacktestReporting(
 /// <summary>What a backtest covers and how its option data is selected and cleaned.</summary>
 public sealed record BacktestScope(
     OptionSelector Envelope,
-    OptionSelector Band,
+    OptionSelector? Band,
     DateOnly RunStart,
     DateOnly RunEnd,
     OptionDataSpec OptionData)

@@ -13,7 +13,7 @@ public static class FillEventMapper
 {
     /// <summary>
     /// Legs with no entry in legTradeSeq get a null trade sequence instead of failing. Seq is
-    /// emitted as 0 here.
+    /// the fill's index, which the result's trade links name as their fill.
     /// </summary>
     public static IEnumerable<FillEvent> From(
         IReadOnlyList<Fill> fills,
@@ -34,7 +34,7 @@ public static class FillEventMapper
             }
 
             yield return new FillEvent(fill.OrderId.ToString(), fill.Time.ToString("o"),
-                fill.NetPrice, fill.Commission, legs, Seq: 0, Origin: fill.Origin.WireName());
+                fill.NetPrice, fill.Commission, legs, Seq: fi, Origin: fill.Origin.WireName());
         }
     }
 
