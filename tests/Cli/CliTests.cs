@@ -34,7 +34,7 @@ public sealed class CliTests : IDisposable
         }
         """;
 
-    internal static async Task<(int Code, List<JsonElement> Events, string Log)> Run(string stdin, params string[] args)
+    static async Task<(int Code, List<JsonElement> Events, string Log)> Run(string stdin, params string[] args)
     {
         var (stdout, stderr) = (new StringWriter(), new StringWriter());
         var code = await CliApp.RunAsync(args, new StringReader(stdin), stdout, stderr);
