@@ -23,8 +23,6 @@ public sealed class TwsFieldWriter
 
     public void WriteIntMax(int value) => WriteString(value == int.MaxValue ? "" : value.ToString(CultureInfo.InvariantCulture));
 
-    public void WriteLong(long value) => WriteString(value.ToString(CultureInfo.InvariantCulture));
-
     /// <summary>Infinity goes out as "Infinity".</summary>
     public void WriteDouble(double value) => WriteString(value.ToString(CultureInfo.InvariantCulture));
 

@@ -39,11 +39,8 @@ public sealed class TwsWireConnection : IAsyncDisposable
 
     public bool IsConnected => _reader is not null && Volatile.Read(ref _closed) == 0;
 
-    /// <summary>The version the server chose in the handshake.</summary>
-    public int ServerVersion { get; private set; }
-
     /// <summary>
-    /// Opens the socket, sends the version range, reads the server's version and connection time,
+    /// Opens the socket, sends the version range, waits for the server's answer,
     /// starts the API under <paramref name="clientId"/> and then starts the reader.
     /// </summary>
     public async Task ConnectAsync(int clientId, CancellationToken ct)
@@ -58,11 +55,9 @@ public sealed class TwsWireConnection : IAsyncDisposable
         version.CopyTo(hello, TwsProtocol.ApiPrefix.Length + 4);
         await _stream.WriteAsync(hello, ct).ConfigureAwait(false);
 
-        var answer = await ReadFrameAsync(ct).ConfigureAwait(false)
+        // The answer (the version the server chose and its connection time) is not needed.
+        _ = await ReadFrameAsync(ct).ConfigureAwait(false)
             ?? throw new IOException("The gateway closed the connection during the handshake.");
-        var reader = new TwsFieldReader(answer);
-        ServerVersion = reader.ReadInt();
-        _ = reader.ReadString(); // connection time
 
         await _stream.WriteAsync(TwsRequestEncoder.StartApi(clientId, ""), ct).ConfigureAwait(false);
         _reader = Task.Run(ReadLoopAsync);

@@ -16,7 +16,6 @@ public class TwsFieldTests
         w.WriteDouble(double.PositiveInfinity);
         w.WriteDecimal(1.5m);
         w.WriteBool(true);
-        w.WriteLong(long.MaxValue);
         w.WriteString("SPXW");
         var frame = w.ToFrame();
 
@@ -29,7 +28,6 @@ public class TwsFieldTests
         Assert.Equal(double.PositiveInfinity, r.ReadDouble());
         Assert.Equal(1.5m, r.ReadDecimal());
         Assert.True(r.ReadBool());
-        Assert.Equal(long.MaxValue, r.ReadLong());
         Assert.Equal("SPXW", r.ReadString());
         Assert.Throws<FormatException>(() => r.ReadString());
     }

@@ -57,7 +57,6 @@ public class TwsWireConnectionTests
         Assert.Equal((71, 2, 7), (start.ReadInt(), start.ReadInt(), start.ReadInt()));
         await connect.WaitAsync(Bound);
         Assert.True(connection.IsConnected);
-        Assert.Equal(200, connection.ServerVersion);
 
         await s.WriteAsync(Frame("9", "1", "42"));
         Assert.Equal(new NextValidIdMessage(42), await received.Task.WaitAsync(Bound));
