@@ -44,17 +44,7 @@ public static class TwsContractRequestEncoder
             w.WriteInt(11); // version
             w.WriteInt(reqId);
             WriteContract(w, contract);
-            if (contract.SecType == "BAG")
-            {
-                w.WriteInt(contract.ComboLegs.Count);
-                foreach (var leg in contract.ComboLegs)
-                {
-                    w.WriteInt(leg.ConId);
-                    w.WriteInt(leg.Ratio);
-                    w.WriteString(leg.Action);
-                    w.WriteString(leg.Exchange);
-                }
-            }
+            WriteComboLegs(w, contract);
             w.WriteBool(false); // deltaNeutralContract
             w.WriteString(genericTickList);
             w.WriteBool(snapshot);
@@ -79,5 +69,23 @@ public static class TwsContractRequestEncoder
         w.WriteString(contract.Currency);
         w.WriteString(contract.LocalSymbol);
         w.WriteString(contract.TradingClass);
+    }
+
+    /// <summary>
+    /// A "BAG" contract's legs (conId, ratio, action, exchange), the leg count first so the reader
+    /// knows how many groups follow; an empty list writes just 0. Any other security type writes
+    /// nothing. The comparison is case-sensitive.
+    /// </summary>
+    internal static void WriteComboLegs(TwsFieldWriter w, WireContract contract)
+    {
+        if (contract.SecType != "BAG") return;
+        w.WriteInt(contract.ComboLegs.Count);
+        foreach (var leg in contract.ComboLegs)
+        {
+            w.WriteInt(leg.ConId);
+            w.WriteInt(leg.Ratio);
+            w.WriteString(leg.Action);
+            w.WriteString(leg.Exchange);
+        }
     }
 }

@@ -25,18 +25,7 @@ public static class TwsHistoricalDataEncoder
         var r = new TwsFieldWriter();
         r.WriteInt(20);
         r.WriteInt(reqId);
-        r.WriteInt(contract.ConId);
-        r.WriteString(contract.Symbol);
-        r.WriteString(contract.SecType);
-        r.WriteString(contract.LastTradeDateOrContractMonth);
-        r.WriteDoubleMax(contract.Strike);
-        r.WriteString(contract.Right);
-        r.WriteString(contract.Multiplier);
-        r.WriteString(contract.Exchange);
-        r.WriteString(contract.PrimaryExch);
-        r.WriteString(contract.Currency);
-        r.WriteString(contract.LocalSymbol);
-        r.WriteString(contract.TradingClass);
+        TwsContractRequestEncoder.WriteContract(r, contract);
         r.WriteBool(contract.IncludeExpired);
         r.WriteString(endDateTime);
         r.WriteString(barSize);
@@ -45,20 +34,8 @@ public static class TwsHistoricalDataEncoder
         r.WriteString(whatToShow);
         r.WriteInt(formatDate);
         // Combo legs are sent only for "BAG" contracts; for any other type no count is written, so
-        // the keepUpToDate flag follows formatDate directly. The comparison is case-sensitive.
-        if (contract.SecType == "BAG")
-        {
-            // The leg count comes first so the reader knows how many four-field groups follow; an
-            // empty list writes just 0.
-            r.WriteInt(contract.ComboLegs.Count);
-            foreach (var leg in contract.ComboLegs)
-            {
-                r.WriteInt(leg.ConId);
-                r.WriteInt(leg.Ratio);
-                r.WriteString(leg.Action);
-                r.WriteString(leg.Exchange);
-            }
-        }
+        // the keepUpToDate flag follows formatDate directly.
+        TwsContractRequestEncoder.WriteComboLegs(r, contract);
         r.WriteBool(keepUpToDate);
         r.WriteString(""); // chartOptions
         return r.ToFrame();
