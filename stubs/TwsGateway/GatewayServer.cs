@@ -127,8 +127,6 @@ public sealed partial class GatewayServer : IDisposable
             case 62: r.ReadInt(); AccountSummary(s, r.ReadInt(), now); break;
             case 92: var pnlId = r.ReadInt(); s.PnlLines[pnlId] = r.ReadString(); break;
             case 93: s.PnlLines.Remove(r.ReadInt()); break;
-            case 16: OpenOrders(s); break;
-            case 7: r.ReadInt(); Executions(s, r.ReadInt()); break;
         }
     }
 

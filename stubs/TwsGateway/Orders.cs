@@ -18,7 +18,6 @@ public sealed partial class GatewayServer
     readonly double _startingCash = 1_000_000;
     readonly Dictionary<int, (Listing Listing, decimal Quantity, double AvgCost)> _positions = [];
     readonly Dictionary<int, WorkingOrder> _orders = [];
-    readonly List<Execution> _executions = [];
     int _nextOrderId = 1;
     int _nextExecId;
     (DateOnly Day, double NetLiq) _dayStart;
@@ -142,10 +141,9 @@ public sealed partial class GatewayServer
             var shares = ratio * o.Quantity;
             var commission = l.IsOption ? 0.65 * (double)shares : Math.Max(1, 0.005 * (double)shares);
             var exec = new Execution($"0000e0d5.{++_nextExecId:x8}.01.01", o.Id, o.Owner.ClientId, l, buy, shares, price, commission, time);
-            _executions.Add(exec);
             net += (legBuy ? 1 : -1) * ratio * price;
             Book(l, buy ? shares : -shares, price, commission);
-            SendExecution(o.Owner, -1, exec);
+            SendExecution(o.Owner, exec);
         }
         Report(o, "Filled", net);
     }
@@ -186,25 +184,13 @@ public sealed partial class GatewayServer
         s.Send(f);
     }
 
-    void SendExecution(Session s, int reqId, Execution e)
+    void SendExecution(Session s, Execution e)
     {
         var l = e.Listing;
-        s.Send(11, reqId, e.OrderId, l.ConId, l.Symbol, l.SecType, l.Expiry, l.Strike, l.Right, l.Multiplier, l.Exchange, "USD",
+        s.Send(11, -1, e.OrderId, l.ConId, l.Symbol, l.SecType, l.Expiry, l.Strike, l.Right, l.Multiplier, l.Exchange, "USD",
             l.LocalSymbol, l.TradingClass, e.ExecId, e.Time, _account, "CBOE", e.Buy ? "BOT" : "SLD", e.Shares, e.Price, e.OrderId,
             e.ClientId, 0, e.Shares, e.Price);
         s.Send(59, 1, e.ExecId, e.Commission, "USD", double.MaxValue);
-    }
-
-    void OpenOrders(Session s)
-    {
-        foreach (var o in _orders.Values.Where(o => o.Status == "Submitted")) SendOpenOrder(s, o);
-        s.Send(53, 1);
-    }
-
-    void Executions(Session s, int reqId)
-    {
-        foreach (var e in _executions) SendExecution(s, reqId, e);
-        s.Send(55, 1, reqId);
     }
 
     void Positions(Session s, DateTimeOffset now)
