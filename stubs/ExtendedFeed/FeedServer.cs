@@ -79,11 +79,7 @@ public sealed class FeedServer : IDisposable
         if (path == "/v3/option/list/strikes")
             return Csv("strike", series.Strikes.Select(s => s.ToString(Inv)));
         if (path == "/v3/option/list/dates/quote")
-        {
-            var dates = series.QuoteDates();
-            // A caller that reads only the first date is sent only that one.
-            return Csv("date", (request.Headers["X-ElsaLor-Reads"] == "first-date" ? dates.Take(1) : dates).Select(Iso));
-        }
+            return Csv("date", series.QuoteDates().Select(Iso));
         return Greeks(series, q);
     }
 
