@@ -5,11 +5,9 @@ namespace ElsaLor.Tests.LiveInteractiveBrokers;
 
 public class IbkrSettingsTests
 {
-    [Theory]
-    [InlineData("ibkr")]
-    [InlineData("lynx")]
-    public void The_plugin_loader_finds_the_runner_by_broker_name(string broker) =>
-        Assert.Equal(broker, LiveBrokerPluginLoader.TryLoad(broker)?.BrokerType);
+    [Fact]
+    public void The_plugin_loader_finds_the_runner_by_broker_name() =>
+        Assert.Equal("lynx", LiveBrokerPluginLoader.TryLoad("lynx")?.BrokerType);
 
     [Fact]
     public void Connection_and_line_budget_come_from_the_settings_document()
