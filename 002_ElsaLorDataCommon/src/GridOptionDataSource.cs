@@ -84,8 +84,7 @@ public sealed class GridOptionDataSource : IMarketDataSource<OptionMarket>
     internal const double PulledWidthFloor = 1;
 
     public GridOptionDataSource(ISymbolCatalogSource catalogSource, ITickSource tickSource, IExchangeCalendar calendar,
-        OptionStreamScope scope, IStrategyLogger? log = null, IOpenInterestSource? openInterestSource = null,
-        TimeProvider? clock = null)
+        OptionStreamScope scope, IStrategyLogger? log = null, IOpenInterestSource? openInterestSource = null)
     {
         _catalogSource = catalogSource;
         _tickSource = tickSource;
@@ -97,7 +96,7 @@ public sealed class GridOptionDataSource : IMarketDataSource<OptionMarket>
         _underlying = scope.Underlying;
         _cleaning = scope.Cleaning;
         _log = log ?? NullStrategyLogger.Instance;
-        _clock = clock ?? TimeProvider.System;
+        _clock = TimeProvider.System;
         _openInterest = openInterestSource;
         DeltaBandAudit = new DeltaBandAudit(_log.Warn);
         HeldExpiryAudit = new HeldExpiryAudit(_log.Warn);
