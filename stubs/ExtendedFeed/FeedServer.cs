@@ -1,3 +1,4 @@
+// Part of the stand-in for the market-data vendor's feed server (see Program.cs).
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;

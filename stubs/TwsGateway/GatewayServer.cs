@@ -1,3 +1,4 @@
+// Part of the stand-in for the Interactive Brokers gateway (see Program.cs).
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;

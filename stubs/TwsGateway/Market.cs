@@ -1,3 +1,4 @@
+// Part of the stand-in for the Interactive Brokers gateway (see Program.cs).
 namespace TwsGateway;
 
 /// <summary>One contract the gateway lists: an underlying (IND/STK) or an option (OPT).</summary>

@@ -1,3 +1,4 @@
+// Part of the stand-in for the Interactive Brokers gateway (see Program.cs).
 using System.Globalization;
 using ElsaLor.Ibkr.Wire;
 
