@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using ElsaLor.Backtesting;
 using ElsaLor.Backtesting.Results;
@@ -95,7 +96,7 @@ public static class CliApp
         var progress = new SyncProgress<BacktestProgress>(p =>
         {
             var now = DateTimeOffset.UtcNow;
-            events.Write(new ProgressEvent(p.Date.ToString("yyyy-MM-dd"), p.TradingDaysDone, total,
+            events.Write(new ProgressEvent(p.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), p.TradingDaysDone, total,
                 total > 0 ? 100.0 * p.TradingDaysDone / total : 100.0, p.Equity,
                 ++seq, now.ToString("o"), (long)(now - lastBar).TotalMilliseconds));
             lastBar = now;

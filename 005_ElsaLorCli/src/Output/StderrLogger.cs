@@ -1,3 +1,4 @@
+using System.Globalization;
 using ElsaLor.Contracts;
 using ElsaLor.Core.Strategies;
 
@@ -22,7 +23,7 @@ public sealed class StderrLogger(TextWriter stderr) : IStrategyLogger, IMarketTi
     private void Write(string level, string message)
     {
         var stamp = _marketTime?.Invoke() is { } at
-            ? LogLineMarketTime.Marker + at.ToString(LogLineMarketTime.Format) + " "
+            ? LogLineMarketTime.Marker + at.ToString(LogLineMarketTime.Format, CultureInfo.InvariantCulture) + " "
             : "";
         lock (stderr) stderr.WriteLine($"{stamp}{level}: {message}");
     }
