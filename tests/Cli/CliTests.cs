@@ -97,11 +97,11 @@ public sealed class CliTests : IDisposable
         }
         """;
 
-    static string CSharp(string source, string extra = "") => JsonSerializer.Serialize(new
+    static string CSharp(string source) => JsonSerializer.Serialize(new
     {
         mode = "backtest",
         strategy = new { type = "csharp", settings = new { source } },
-        backtest = new { start = "2025-03-12", end = "2025-03-12", marketDataSource = "extended", outputDir = extra == "" ? null : extra },
+        backtest = new { start = "2025-03-12", end = "2025-03-12", marketDataSource = "extended" },
     });
 
     [Fact]
