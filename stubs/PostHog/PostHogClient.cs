@@ -16,7 +16,7 @@ public interface IPostHogClient : IAsyncDisposable
 public sealed class PostHogOptions
 {
     public string ProjectToken { get; set; } = "";
-    public Uri HostUrl { get; set; } = new("https://eu.i.posthog.com");
+    public required Uri HostUrl { get; set; }
     public int MaxRetries { get; set; }
 }
 
