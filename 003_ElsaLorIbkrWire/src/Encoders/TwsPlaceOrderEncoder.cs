@@ -198,7 +198,6 @@ public static class TwsPlaceOrderEncoder
             w.WriteString(order.CustomerAccount);
             w.WriteBool(order.ProfessionalCustomer);
             w.WriteBool(order.IncludeOvernight);
-            w.WriteString(""); // externalUserId
             w.WriteIntMax(order.ManualOrderIndicator);
             w.WriteBool(order.ImbalanceOnly);
         });

@@ -35,8 +35,8 @@ public static class TwsRequestEncoder
 
     /// <summary>
     /// From the CME tagging server versions on, the version field is gone and the cancel carries
-    /// a manual cancel time, the external operator, the external user id and a manual-order
-    /// indicator; all are left unset.
+    /// a manual cancel time, the external operator and a manual-order indicator; all are left
+    /// unset.
     /// </summary>
     public static byte[] CancelOrder(int orderId) =>
         Frame(OutboundMessageId.CancelOrder, w =>
@@ -44,7 +44,6 @@ public static class TwsRequestEncoder
             w.WriteInt(orderId);
             w.WriteString(""); // manualOrderCancelTime
             w.WriteString(""); // extOperator
-            w.WriteString(""); // externalUserId
             w.WriteIntMax(int.MaxValue); // manualOrderIndicator
         });
 
@@ -52,7 +51,6 @@ public static class TwsRequestEncoder
         Frame(OutboundMessageId.RequestGlobalCancel, w =>
         {
             w.WriteString(""); // extOperator
-            w.WriteString(""); // externalUserId
             w.WriteIntMax(int.MaxValue); // manualOrderIndicator
         });
 
