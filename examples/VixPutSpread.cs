@@ -2,8 +2,8 @@ using System;
 using ElsaLor.Core.Strategies;
 using ElsaLor.Options;
 
-// Sells a one-lot SPXW put spread at 10:00 ET on days when the last VIX reading is under 25, with a
-// stop, and lets it settle. It declares the daily bars and VIX
+// Sells a one-lot SPXW put spread at 10:00 ET on days when the last VIX reading is under 25, and
+// lets it settle. It declares the daily bars and VIX
 // it reads (extended source only) and the open interest it logs.
 public sealed class VixPutSpread : OptionStrategyBase
 {
@@ -27,6 +27,6 @@ public sealed class VixPutSpread : OptionStrategyBase
         var longPut = ctx.Chain.ByStrike(shortPut.Strike - 30m, Right.Put, shortPut.Expiry);
         if (longPut is null)
             return;
-        ctx.Submit(new SpreadBuilder().Sell(shortPut.Contract).Buy(longPut.Contract).ForCredit(1m).StopAt(3m).Day());
+        ctx.Submit(new SpreadBuilder().Sell(shortPut.Contract).Buy(longPut.Contract).ForCredit(1m).Day());
     }
 }

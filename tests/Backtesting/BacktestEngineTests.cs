@@ -123,6 +123,25 @@ public class BacktestEngineTests
     }
 
     [Fact]
+    public async Task A_stop_fills_at_market_once_the_mid_reaches_its_trigger_and_a_triggered_stop_limit_once_its_limit_is_met()
+    {
+        var shortThree = Order.Create([new OrderLeg(Put, Side.Sell, 3)], 0m, OrderType.Market);
+        var stop = Order.Create([new OrderLeg(Put, Side.Buy, 1)], 0m, OrderType.Stop, stopTrigger: 2.50m);
+        var stopLimit = Order.Create([new OrderLeg(Put, Side.Buy, 1)], 2.50m, OrderType.StopLimit, stopTrigger: 2.50m);
+        var wideStopLimit = Order.Create([new OrderLeg(Put, Side.Buy, 1)], 3.00m, OrderType.StopLimit, stopTrigger: 2.50m);
+        var strategy = Sending(n => n == 0 ? [shortThree, stop, stopLimit, wideStopLimit] : []);
+
+        await Run(new SlippageFillModel(0.05m),
+            Slices(5100m, Put, (1.90m, 2.10m), (1.90m, 2.10m), (2.30m, 2.50m), (2.50m, 2.70m), (2.30m, 2.50m)), strategy);
+
+        // At 09:33 the ask reaches 2.50 but the 2.40 mid does not; the 2.60 mid at 09:34 triggers all three. The
+        // stop takes the ask and the wide stop-limit the slipped 2.65, as a new limit would; the 2.50 stop-limit
+        // waits until 09:35 and fills at its limit, though the mid has fallen back below its trigger.
+        Assert.Equal([(shortThree.Id, At(9, 32), -5.70m), (stop.Id, At(9, 34), 2.70m), (wideStopLimit.Id, At(9, 34), 2.65m),
+            (stopLimit.Id, At(9, 35), 2.50m)], strategy.Fills.Select(f => (f.OrderId, f.Time, f.NetPrice)));
+    }
+
+    [Fact]
     public async Task A_short_option_held_to_expiry_is_settled_at_intrinsic()
     {
         var strategy = Sending(n => n == 0 ? [Order.Create([new OrderLeg(ExpiringPut, Side.Sell, 1)], 0m, OrderType.Market)] : []);

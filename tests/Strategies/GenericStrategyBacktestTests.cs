@@ -35,4 +35,32 @@ public class GenericStrategyBacktestTests
         Assert.Equal([(5220m, 2), (5230m, -2)],
             fill.Legs.Select(l => (((OptionContract)l.Instrument).Strike, l.SignedQuantity)).Order());
     }
+
+    [Fact]
+    public async Task The_credit_stop_closes_the_position_when_the_mark_reaches_it_before_the_time_exit()
+    {
+        var strategy = new GenericStrategy(GenericStrategyConfig.FromJson(JsonDocument.Parse("""
+            {
+              "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
+              "band": { "aroundSpotPct": 2 },
+              "entry": { "mode": "schedule", "timesEt": ["10:00"] },
+              "groups": [ {
+                "legs": [
+                  { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
+                  { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
+                ],
+                "entryLimit": { "kind": "natural", "minCredit": 0.5 },
+                "sizing": { "mode": "fixed", "contracts": 1 },
+                "stopLoss": { "kind": "stop", "multiple": 0.5 },
+                "timeExit": { "kind": "closeAt", "et": "10:08" }
+              } ]
+            }
+            """).RootElement));
+
+        // At 10:05 spot falls to 5230, and the 5230/5220 spread's mark rises from 1.34 to 2.21, past its
+        // 1.34 + 0.5 x 1.34 trigger.
+        var result = await OptionDay.RunAsync(strategy, time => time < OptionDay.At(10, 5) ? OptionDay.Spot : 5230m);
+
+        Assert.Equal([OptionDay.At(10, 1), OptionDay.At(10, 5)], result.Fills.Select(f => f.Time));
+    }
 }

@@ -8,19 +8,19 @@ using ElsaLor.Options;
 namespace ElsaLor.Tests.Strategies;
 
 /// <summary>
-/// One SPXW session replayed minute by minute from 09:31 to 10:10 ET: spot 5250, puts two days
-/// out at strikes 5150..5300, delta -0.30 near 5230.
+/// One SPXW session replayed minute by minute from 09:31 to 10:10 ET: spot 5250 unless the run
+/// moves it, puts two days out at strikes 5150..5300, delta -0.30 near 5230.
 /// </summary>
 static class OptionDay
 {
     public static readonly DateOnly Day = new(2024, 6, 3);
     public const decimal Spot = 5250m;
 
-    public static Task<BacktestResult> RunAsync(OptionStrategyBase strategy)
+    public static Task<BacktestResult> RunAsync(OptionStrategyBase strategy, Func<DateTimeOffset, decimal>? spotAt = null)
     {
         var underlying = OptionUnderlying.ForRoots([Root.SPXW]).Instrument;
-        var slices = Enumerable.Range(31, 40).Select(minute =>
-            new MarketSlice<OptionMarket>(At(9, 0).AddMinutes(minute), new OptionMarket(Chain(), underlying)));
+        var slices = Enumerable.Range(31, 40).Select(minute => At(9, 0).AddMinutes(minute)).Select(time =>
+            new MarketSlice<OptionMarket>(time, new OptionMarket(Chain(spotAt?.Invoke(time) ?? Spot), underlying)));
         var engine = new BacktestEngine<OptionMarket>(
             new InMemoryMarketDataSource<OptionMarket>(slices), new UsCboeOptionsCalendar(),
             new BacktestModels<OptionMarket>(new MidpointFillModel(), new PerContractCommissionModel(0.65m)),
@@ -31,10 +31,10 @@ static class OptionDay
     public static DateTimeOffset At(int hour, int minute) =>
         new(Day.ToDateTime(new TimeOnly(hour, minute)), TimeSpan.FromHours(-4));
 
-    static OptionChain Chain() => new(Spot,
+    static OptionChain Chain(decimal spot) => new(spot,
         from strike in Enumerable.Range(0, 16).Select(i => 5150m + 10m * i)
-        let distance = (double)(strike - Spot)
-        let mid = Math.Max(0m, strike - Spot) + 10m * (decimal)Math.Exp(-Math.Abs(distance) / 40)
+        let distance = (double)(strike - spot)
+        let mid = Math.Max(0m, strike - spot) + 10m * (decimal)Math.Exp(-Math.Abs(distance) / 40)
         let delta = distance < 0 ? -0.5 * Math.Exp(distance / 40) : -1 + 0.5 * Math.Exp(-distance / 40)
         select new OptionQuote(new OptionContract(Root.SPXW, Day.AddDays(2), strike, Right.Put),
             new Quote(Math.Round(mid - 0.1m, 2), Math.Round(mid + 0.1m, 2), 10, 10, null),

@@ -10,8 +10,12 @@ namespace ElsaLor.Backtesting.Execution;
 /// <summary>
 /// The backtest's broker. An order is first matched on the slice after it was submitted: a
 /// market order crosses the spread, a limit order fills where the fill model prices it, and a
-/// limit that has already rested a slice fills at its own limit. Cancels and modifies take effect
-/// at the next slice. Every fill carries the commission model's charge.
+/// limit that has already rested a slice fills at its own limit. A stop or stop-limit fills
+/// nothing until the legs' mid net, signed and scaled as the order's net, is at or above its
+/// trigger: a debit rising to it or a credit falling to it, as a live broker triggers them. From
+/// that slice on it stays triggered: a stop fills as a market order, a stop-limit as a limit.
+/// Cancels and modifies take effect at the next slice. Every fill carries the commission model's
+/// charge.
 /// </summary>
 public sealed class SimulatedExecutionProvider : IExecutionProvider
 {
@@ -98,11 +102,19 @@ public sealed class SimulatedExecutionProvider : IExecutionProvider
     private FillQuote? TryFill(Working working, IMarketPrices market)
     {
         var order = working.Order;
-        if (order.Type == OrderType.Market) return MarketableFill.TryCross(order, market);
+        // A stop-limit rests as a limit only from the slice after its trigger.
+        var rested = working.Matched && (order.Type != OrderType.StopLimit || working.Triggered);
+        if (order.Type is OrderType.Stop or OrderType.StopLimit
+            && !(working.Triggered |= MidNet(order, market) >= order.StopTrigger)) return null;
+        if (order.Type is OrderType.Market or OrderType.Stop) return MarketableFill.TryCross(order, market);
         var quote = _fill.TryFill(order, market);
         // A limit that rested fills at its limit, not at the better price the market moved to.
-        return quote is not null && working.Matched && !order.Marketable ? RestingLimitFill.AtLimit(quote, order.NetLimit) : quote;
+        return quote is not null && rested && !order.Marketable ? RestingLimitFill.AtLimit(quote, order.NetLimit) : quote;
     }
+
+    /// <summary>The legs' mid net, as the order's net is signed and scaled; <c>null</c> when a leg has no mid.</summary>
+    private static decimal? MidNet(Order order, IMarketPrices market) =>
+        order.Legs.Aggregate((decimal?)0m, (net, l) => net + market.GetQuote(l.Instrument)?.Mid * l.SignedQuantity);
 
     /// <summary>Applies the queued cancels and modifies without matching anything: the closing snapshot's step.</summary>
     public void ApplyCancels(DateTimeOffset now)
@@ -167,12 +179,13 @@ public sealed class SimulatedExecutionProvider : IExecutionProvider
         OrderStatusChanged?.Invoke(new OrderStatusUpdate(ticket.OrderId, status, now));
     }
 
-    /// <summary>A working order, the ticket it was given, when it was submitted, and whether a slice has matched it yet.</summary>
+    /// <summary>A working order, the ticket it was given, when it was submitted, whether a slice has matched it yet, and whether its stop has triggered.</summary>
     private sealed class Working
     {
         public required Order Order { get; set; }
         public required OrderTicket Ticket { get; init; }
         public required DateTimeOffset Submitted { get; init; }
         public bool Matched { get; set; }
+        public bool Triggered { get; set; }
     }
 }
