@@ -34,6 +34,8 @@ public static class StrategyRegistry
             case "brokerdiag":
             {
                 var p = new BrokerDiagnosticsParams();
+                // The binder adds a bound array's items to the default's: named roots replace it.
+                if (strategy.Settings.GetSection("roots").Exists()) p.Roots = [];
                 // The bind fails on any unknown settings key.
                 strategy.Settings.Bind(p, o => o.ErrorOnUnknownConfiguration = true);
                 // The same params instance is given to the strategy and reported as its effective
@@ -43,6 +45,7 @@ public static class StrategyRegistry
             case "manual":
             {
                 var p = new ManualTradingParams();
+                if (strategy.Settings.GetSection("roots").Exists()) p.Roots = [];
                 strategy.Settings.Bind(p, o => o.ErrorOnUnknownConfiguration = true);
                 return new StrategyBinding(new ManualTrading(p), p);
             }

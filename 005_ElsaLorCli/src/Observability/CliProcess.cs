@@ -19,6 +19,7 @@ public static class CliProcess
         // captured.
         var tracker = (create ?? (s => ErrorTracker.Create(s, null)))(CliErrors.SettingsFrom(env));
         ErrorTracker.Install(tracker);
+        UnhandledExceptions.ReportTo(tracker, "cli");
 
         try
         {
