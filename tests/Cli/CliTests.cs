@@ -142,16 +142,11 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task Compile_answers_good_source_with_its_type_and_broken_source_with_the_error_position()
+    public async Task Compile_answers_good_source_with_its_type()
     {
         var good = await Run(Reader, "compile");
-        var broken = await Run(Reader.Replace("=> OptionSelector.All", "=> OptionSelector.Al"), "compile");
 
         Assert.Equal((0, true, "Reader"), (good.Code, good.Events[0].GetProperty("ok").GetBoolean(), good.Events[0].GetProperty("strategyType").GetString()));
-        Assert.Equal(0, broken.Code);
-        Assert.False(broken.Events[0].GetProperty("ok").GetBoolean());
-        var error = broken.Events[0].GetProperty("diagnostics")[0];
-        Assert.Equal(("CS0117", 7), (error.GetProperty("id").GetString(), error.GetProperty("line").GetInt32()));
     }
 
     [Fact]

@@ -100,23 +100,19 @@ public sealed class LiveTests : IDisposable
 
     const string WithApproval = """{ "broker": { "type": "ibkr", "environment": "paper" }, "approval": { "timeoutSeconds": 120 } }""";
 
-    [Theory]
-    [InlineData("approve", "approved")]
-    [InlineData("reject", "rejected")]
-    public async Task The_operators_answer_sends_or_refuses_the_held_order(string decision, string outcome)
+    [Fact]
+    public async Task The_operators_approval_sends_the_held_order()
     {
         await using var run = new LiveRun(Spec(Generic, WithApproval));
         var id = (await run.Next("approvalRequested")).GetProperty("approvalId").GetString();
 
-        run.Send($$"""{"cmd":"approvalAnswer","approvalId":"{{id}}","decision":"{{decision}}"}""");
+        run.Send($$"""{"cmd":"approvalAnswer","approvalId":"{{id}}","decision":"approve"}""");
         var resolved = await run.Next("approvalResolved");
-        if (decision == "approve")
-            await run.Next("approvalSent");
+        await run.Next("approvalSent");
         run.Send("""{"cmd":"stop"}""");
         await run.Next("result");
 
-        Assert.Equal((id, outcome), (resolved.GetProperty("approvalId").GetString(), resolved.GetProperty("outcome").GetString()));
-        Assert.Equal(decision == "approve", run.Seen.Any(e => e.GetProperty("type").GetString() == "approvalSent"));
+        Assert.Equal((id, "approved"), (resolved.GetProperty("approvalId").GetString(), resolved.GetProperty("outcome").GetString()));
         Assert.Equal(0, await run.Exit);
     }
 

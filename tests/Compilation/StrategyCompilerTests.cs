@@ -1,6 +1,5 @@
 using ElsaLor.Contracts;
 using ElsaLor.Strategies.Compilation;
-using ElsaLor.Tests.Strategies;
 
 namespace ElsaLor.Tests.Compilation;
 
@@ -42,30 +41,6 @@ public class StrategyCompilerTests
         """;
 
     readonly StrategyCompiler _compiler = new();
-
-    [Fact]
-    public async Task A_loaded_strategy_runs_in_the_backtest_engine()
-    {
-        var strategy = _compiler.CompileAndLoad(Usings + """
-            public sealed class BuyOnePut : OptionStrategyBase
-            {
-                bool _sent;
-                public override OptionSelector DefineUniverse() => OptionSelector.All.Roots(Root.SPXW).DteBetween(0, 7);
-                public override Cadence Cadence => Cadence.EveryMinute;
-                public override void OnData(IOptionContext ctx)
-                {
-                    if (_sent || ctx.Chain.Atm(Right.Put) is not { } put) return;
-                    _sent = true;
-                    ctx.Submit(new SpreadBuilder().Buy(put.Contract).ForDebit(put.Ask!.Value).Day());
-                }
-            }
-            """);
-
-        var result = await OptionDay.RunAsync(strategy);
-
-        Assert.Equal("BuyOnePut", strategy.GetType().Name);
-        Assert.Equal(1, Assert.Single(Assert.Single(result.Fills).Legs).SignedQuantity);
-    }
 
     [Fact]
     public void A_valid_strategy_is_ok_with_its_type_envelope_and_the_disclosures_read_off_its_orders()

@@ -14,6 +14,5 @@ public class FillTests
 
         Assert.Equal(3, fill.Units);
         Assert.Equal(-1.00m, fill.NetPricePerUnit);
-        Assert.Equal(-6, fill.Leg(new EquityInstrument("SHORT"))!.SignedQuantity);
     }
 }

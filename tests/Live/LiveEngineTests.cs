@@ -1,4 +1,4 @@
-using System.Runtime.CompilerServices;
+using ElsaLor.Backtesting;
 using ElsaLor.Core.Execution;
 using ElsaLor.Core.Instruments;
 using ElsaLor.Core.MarketData;
@@ -12,26 +12,13 @@ public class LiveEngineTests
 {
     sealed class Idle : StrategyBase<IStrategyContext>;
 
-    sealed class OneSlice(MarketSlice<OptionMarket> slice) : IMarketDataSource<OptionMarket>
-    {
-        public async IAsyncEnumerable<MarketSlice<OptionMarket>> StreamAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
-        {
-            await Task.Yield();
-            yield return slice;
-        }
-
-        public void Subscribe(IEnumerable<IInstrument> instruments) { }
-        public void Subscribe(UniverseSpec spec) { }
-        public void Unsubscribe(IEnumerable<IInstrument> instruments) { }
-    }
-
     [Fact]
     public async Task A_broker_position_the_run_cannot_explain_faults_the_run()
     {
         var call = new OptionContract(Root.SPXW, new DateOnly(2024, 6, 21), 5400m, Right.Call);
         var broker = new Broker { Positions = new BrokerPositionSnapshot([new BrokerPosition(call, -1)], new Dictionary<IInstrument, decimal>()) };
         var market = new OptionMarket(new OptionChain(5350m, []), OptionUnderlying.Spx.Instrument);
-        var data = new OneSlice(new MarketSlice<OptionMarket>(new DateTimeOffset(2024, 6, 7, 11, 0, 0, TimeSpan.FromHours(-4)), market));
+        var data = new InMemoryMarketDataSource<OptionMarket>([new(new DateTimeOffset(2024, 6, 7, 11, 0, 0, TimeSpan.FromHours(-4)), market)]);
         var engine = new LiveEngine(data, broker, new UsCboeOptionsCalendar(), NullStrategyLogger.Instance, 100_000m);
 
         var fault = await Assert.ThrowsAsync<InvalidOperationException>(() => engine.RunAsync(new Idle(), engine));

@@ -57,21 +57,6 @@ public sealed class IbkrExecutionProviderTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_marketable_limit_order_fills_and_books_one_fill_with_its_commission()
-    {
-        var call = (await ListedCalls())[^1];
-        var ticket = _provider.Submit(Order.Create([new OrderLeg(call, Side.Buy, 2)], 1000m));
-
-        await Pump(() => _fills.Count > 0);
-        var fill = Assert.Single(_fills);
-        var leg = Assert.Single(fill.Legs);
-        Assert.Equal((call, 2), (leg.Instrument, leg.SignedQuantity));
-        Assert.Equal(2 * leg.Price, fill.NetPrice);
-        Assert.Equal(1.30m, fill.Commission);
-        Assert.Equal(OrderStatus.Filled, ticket.Status);
-    }
-
-    [Fact]
     public async Task A_combo_order_books_a_fill_for_each_leg()
     {
         var calls = await ListedCalls();

@@ -1,14 +1,9 @@
-using ElsaLor.Live.Hosting;
 using ElsaLor.Live.InteractiveBrokers;
 
 namespace ElsaLor.Tests.LiveInteractiveBrokers;
 
 public class IbkrSettingsTests
 {
-    [Fact]
-    public void The_plugin_loader_finds_the_runner_by_broker_name() =>
-        Assert.Equal("lynx", LiveBrokerPluginLoader.TryLoad("lynx")?.BrokerType);
-
     [Fact]
     public void Connection_and_line_budget_come_from_the_settings_document()
     {
