@@ -6,25 +6,30 @@ namespace ElsaLor.Tests.Strategies;
 
 public class GenericStrategyBacktestTests
 {
+    /// <summary>
+    /// A put vertical sold at 10:00 ET, its short leg at -0.3 delta and its long 10 points below,
+    /// with <paramref name="sizingAndExits"/> ending its group.
+    /// </summary>
+    static GenericStrategy PutVertical(string sizingAndExits) => new(GenericStrategyConfig.FromJson(JsonDocument.Parse($$"""
+        {
+          "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
+          "band": { "aroundSpotPct": 2 },
+          "entry": { "mode": "schedule", "timesEt": ["10:00"] },
+          "groups": [ {
+            "legs": [
+              { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
+              { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
+            ],
+            "entryLimit": { "kind": "natural", "minCredit": 0.5 },
+            {{sizingAndExits}}
+          } ]
+        }
+        """).RootElement));
+
     [Fact]
     public async Task A_schedule_entry_opens_its_vertical_at_the_set_time()
     {
-        var config = GenericStrategyConfig.FromJson(JsonDocument.Parse("""
-            {
-              "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
-              "band": { "aroundSpotPct": 2 },
-              "entry": { "mode": "schedule", "timesEt": ["10:00"] },
-              "groups": [ {
-                "legs": [
-                  { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
-                  { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
-                ],
-                "entryLimit": { "kind": "natural", "minCredit": 0.5 },
-                "sizing": { "mode": "fixed", "contracts": 2 }
-              } ]
-            }
-            """).RootElement);
-        var strategy = new GenericStrategy(config);
+        var strategy = PutVertical(""" "sizing": { "mode": "fixed", "contracts": 2 } """);
 
         var result = await OptionDay.RunAsync(strategy);
 
@@ -39,23 +44,11 @@ public class GenericStrategyBacktestTests
     [Fact]
     public async Task The_credit_stop_closes_the_position_when_the_mark_reaches_it_before_the_time_exit()
     {
-        var strategy = new GenericStrategy(GenericStrategyConfig.FromJson(JsonDocument.Parse("""
-            {
-              "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
-              "band": { "aroundSpotPct": 2 },
-              "entry": { "mode": "schedule", "timesEt": ["10:00"] },
-              "groups": [ {
-                "legs": [
-                  { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
-                  { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
-                ],
-                "entryLimit": { "kind": "natural", "minCredit": 0.5 },
-                "sizing": { "mode": "fixed", "contracts": 1 },
-                "stopLoss": { "kind": "stop", "multiple": 0.5 },
-                "timeExit": { "kind": "closeAt", "et": "10:08" }
-              } ]
-            }
-            """).RootElement));
+        var strategy = PutVertical("""
+            "sizing": { "mode": "fixed", "contracts": 1 },
+            "stopLoss": { "kind": "stop", "multiple": 0.5 },
+            "timeExit": { "kind": "closeAt", "et": "10:08" }
+            """);
 
         // At 10:05 spot falls to 5230, and the 5230/5220 spread's mark rises from 1.34 to 2.21, past its
         // 1.34 + 0.5 x 1.34 trigger.
