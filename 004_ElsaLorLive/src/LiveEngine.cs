@@ -875,6 +875,7 @@ public sealed class LiveEngine : IStrategyContext, IMarketView<OptionMarket>, IO
             0m,
             OrderType.Market);
 
+        _ordersById[liquidation.Id] = liquidation;
         if (_approvals is null)
             _provider.Submit(liquidation);
         else
