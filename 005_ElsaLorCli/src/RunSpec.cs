@@ -77,7 +77,7 @@ public sealed class RunSpec
     private void ValidateDiagnostic()
     {
         // The type is compared case-insensitively, so "BrokerDiag" is confined as well.
-        if (!Strategy.Type.Equals(DiagnosticStrategyType, StringComparison.OrdinalIgnoreCase))
+        if (!Strategy.Type.Trim().Equals(DiagnosticStrategyType, StringComparison.OrdinalIgnoreCase))
             return;
 
         if (Mode != "live")

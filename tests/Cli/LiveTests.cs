@@ -131,12 +131,12 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(0, await run.Exit);
     }
 
-    const string Diagnostics = """{ "type": "brokerdiag", "settings": { "roots": ["SPXW"], "phaseTimeoutSeconds": 10 } }""";
+    static string Diagnostics(string type = "brokerdiag") => $$"""{ "type": "{{type}}", "settings": { "roots": ["SPXW"], "phaseTimeoutSeconds": 10 } }""";
 
     [Fact]
     public async Task Brokerdiag_on_paper_reaches_its_report()
     {
-        await using var run = new LiveRun(Spec(Diagnostics));
+        await using var run = new LiveRun(Spec(Diagnostics()));
 
         await run.Logged(@"--- \d+ passed, 0 failed, \d+ skipped ---");
         run.Send("""{"cmd":"stop"}""");
@@ -146,13 +146,15 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(0, await run.Exit);
     }
 
-    [Fact]
-    public async Task Brokerdiag_is_refused_against_a_live_account()
+    [Theory]
+    [InlineData("brokerdiag")]
+    [InlineData(" BrokerDiag ")]
+    public async Task Brokerdiag_is_refused_against_a_live_account(string type)
     {
         const string live = """
             { "broker": { "type": "ibkr", "environment": "live" }, "limits": { "accountDailyLoss": 1000 }, "approval": { "timeoutSeconds": 60 } }
             """;
-        await using var run = new LiveRun(Spec(Diagnostics, live));
+        await using var run = new LiveRun(Spec(Diagnostics(type), live));
 
         var error = await run.Next("error");
 
