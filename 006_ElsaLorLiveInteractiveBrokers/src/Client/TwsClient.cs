@@ -201,7 +201,17 @@ public sealed class TwsClient : ITwsClient, IAsyncDisposable
         Volatile.Write(ref _connection, connection);
         // Not configured with ConfigureAwait(false), unlike the awaits above, so the caller's
         // context resumes the connect.
-        await AwaitConnectionAsync(ct);
+        try
+        {
+            await AwaitConnectionAsync(ct);
+        }
+        catch
+        {
+            // An unconfirmed connection is withdrawn, so a retried connect starts afresh.
+            Interlocked.CompareExchange(ref _connection, null, connection);
+            await DetachAndDisposeAsync(connection).ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>
@@ -540,9 +550,9 @@ public sealed class TwsClient : ITwsClient, IAsyncDisposable
 
         return new PnlSubscription(() =>
         {
-            // Clears the shared handler even when a newer subscription has replaced it, which
-            // silences that newer one as well.
-            _onDailyPnl = null;
+            // Clears the shared handler only while this subscription is still the current one,
+            // so a newer subscription keeps receiving updates.
+            if (reqId == _pnlReqId) _onDailyPnl = null;
             Send(TwsRequestEncoder.CancelPnL(reqId));
         });
     }
