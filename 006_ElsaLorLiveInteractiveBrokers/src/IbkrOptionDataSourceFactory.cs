@@ -19,8 +19,16 @@ public static class IbkrOptionDataSourceFactory
     {
         var client = new TwsClient(conn);
         await client.ConnectAsync(ct);
-        var source = await CreateAsync(client, options, clock, today, warn, ownsClient: true, ct);
-        return (source, client);
+        try
+        {
+            var source = await CreateAsync(client, options, clock, today, warn, ownsClient: true, ct);
+            return (source, client);
+        }
+        catch
+        {
+            await client.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>
