@@ -16,10 +16,10 @@ public sealed record OptionQuote
 
     public OptionQuote(OptionContract Contract, Quote Quote, Greeks Greeks)
     {
-        this.Contract = Contract;
-        this.Greeks = Greeks;
         // New instances start with the check on, matching the flag's default of false.
         _quote = WithFloorOf(Contract, Quote, checkOff: false);
+        this.Contract = Contract;
+        this.Greeks = Greeks;
     }
 
     static Quote WithFloorOf(OptionContract contract, Quote quote, bool checkOff) => quote with
@@ -29,7 +29,16 @@ public sealed record OptionQuote
             : OptionUnderlying.BlownOutWidthFloorFor(contract.Root),
     };
 
-    public OptionContract Contract { get; init; }
+    public OptionContract Contract
+    {
+        get => _contract;
+        init
+        {
+            _contract = value;
+            _quote = WithFloorOf(value, _quote, _blownOutCheckOff);
+        }
+    }
+    OptionContract _contract;
 
     /// <summary>Greeks supplied with the quote.</summary>
     public Greeks Greeks { get; init; }
