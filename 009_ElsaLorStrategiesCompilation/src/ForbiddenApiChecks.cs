@@ -211,8 +211,8 @@ internal static class ForbiddenApiChecks
     /// <param name="tree">The code one strategy's own author wrote.</param>
     ///
     /// <remarks>
-    /// Only the rightmost segment of a dotted name is walked, and the name of a namespace
-    /// declaration is skipped. <b>dynamic</b> is recognised by its spelling together with
+    /// A qualifier that binds to a namespace is skipped, as is the name of a namespace
+    /// declaration. <b>dynamic</b> is recognised by its spelling together with
     /// its binding.
     /// </remarks>
     ///
@@ -226,7 +226,6 @@ internal static class ForbiddenApiChecks
             // Only simple names and attributes are inspected; every symbol reference passes
             // through one of them, so other node kinds would only duplicate reports.
             if (node is not (SimpleNameSyntax or AttributeSyntax)
-                || IsInnerSegment(node)
                 || IsNamespaceDeclarationName(node))
             {
                 continue;
@@ -249,7 +248,9 @@ internal static class ForbiddenApiChecks
             // arguments to a denied member is still reported instead of slipping through unbound.
             var symbol = info.Symbol ?? info.CandidateSymbols.FirstOrDefault();
 
-            if (symbol is null)
+            // A namespace qualifier is left to the rightmost segment; a type, property or field
+            // read on the way to a further member is checked in its own right.
+            if (symbol is null || (symbol is INamespaceSymbol && IsInnerSegment(node)))
             {
                 continue;
             }
@@ -263,8 +264,8 @@ internal static class ForbiddenApiChecks
 
     /// <summary>
     /// Whether a name is a qualifier of a longer dotted name: the <c>ElsaLor</c> and
-    /// <c>Core</c> of <c>ElsaLor.Core.OHLC</c>. Only the rightmost segment is walked,
-    /// as it resolves to the most specific symbol.
+    /// <c>Core</c> of <c>ElsaLor.Core.OHLC</c>. A namespace qualifier is not walked, as the
+    /// rightmost segment resolves to the most specific symbol.
     /// </summary>
     ///
     /// <remarks>

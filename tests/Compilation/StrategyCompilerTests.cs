@@ -90,10 +90,12 @@ public class StrategyCompilerTests
         Assert.Throws<ArgumentException>(() => _compiler.CompileAndLoad(source));
     }
 
-    [Fact]
-    public void A_forbidden_api_is_refused_before_the_strategy_loads()
+    [Theory]
+    [InlineData("System.IO.File.Delete(\"x\");")]
+    [InlineData("_ = Environment.MachineName.Length;")]
+    public void A_forbidden_api_is_refused_before_the_strategy_loads(string reach)
     {
-        var source = NakedPut.Replace("if (ctx.Events", "System.IO.File.Delete(\"x\");\n        if (ctx.Events");
+        var source = NakedPut.Replace("if (ctx.Events", reach + "\n        if (ctx.Events");
 
         var result = _compiler.Check(source);
 
