@@ -344,10 +344,12 @@ internal static class StrategyPatternChecks
             return TimeSpan.Zero;
         }
 
-        // A readonly field is followed only when it has exactly one declaring syntax with an
-        // initializer. A field set in a constructor has no initializer here and is left unknown.
+        // A readonly field is followed only when it has exactly one declaring syntax, in this tree,
+        // with an initializer. A field set in a constructor has no initializer here and is left unknown.
         if (symbol is IFieldSymbol { IsReadOnly: true } field
-            && field.DeclaringSyntaxReferences.SingleOrDefault()?.GetSyntax() is VariableDeclaratorSyntax { Initializer: { } initializer })
+            && field.DeclaringSyntaxReferences.SingleOrDefault() is { } reference
+            && reference.SyntaxTree == model.SyntaxTree
+            && reference.GetSyntax() is VariableDeclaratorSyntax { Initializer: { } initializer })
         {
             return TimeSpanValue(initializer.Value, model, depth + 1);
         }
