@@ -6,20 +6,22 @@ namespace ElsaLor.Tests.Strategies;
 
 public class GenericStrategyBacktestTests
 {
+    const string DeltaShortTenPointWing = """
+        { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
+        { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
+        """;
+
     /// <summary>
-    /// A put vertical sold at 10:00 ET, its short leg at -0.3 delta and its long 10 points below,
-    /// with <paramref name="sizingAndExits"/> ending its group.
+    /// A put vertical sold at 10:00 ET, by default its short leg at -0.3 delta and its long 10 points
+    /// below, with <paramref name="sizingAndExits"/> ending its group.
     /// </summary>
-    static GenericStrategy PutVertical(string sizingAndExits) => new(GenericStrategyConfig.FromJson(JsonDocument.Parse($$"""
+    static GenericStrategy PutVertical(string sizingAndExits, string legs = DeltaShortTenPointWing) => new(GenericStrategyConfig.FromJson(JsonDocument.Parse($$"""
         {
           "universe": { "roots": ["SPXW"], "dteMin": 0, "dteMax": 7 },
           "band": { "aroundSpotPct": 2 },
           "entry": { "mode": "schedule", "timesEt": ["10:00"] },
           "groups": [ {
-            "legs": [
-              { "side": "sell", "right": "put", "select": { "by": "delta", "target": -0.3 } },
-              { "side": "buy", "right": "put", "select": { "by": "wing", "offsetPoints": [-10] } }
-            ],
+            "legs": [ {{legs}} ],
             "entryLimit": { "kind": "natural", "minCredit": 0.5 },
             {{sizingAndExits}}
           } ]
@@ -39,6 +41,19 @@ public class GenericStrategyBacktestTests
         Assert.InRange(fill.Time, OptionDay.At(10, 0), OptionDay.At(10, 1));
         Assert.Equal([(5220m, 2), (5230m, -2)],
             fill.Legs.Select(l => (((OptionContract)l.Instrument).Strike, l.SignedQuantity)).Order());
+    }
+
+    [Fact]
+    public async Task A_premium_spread_buys_a_wing_for_every_short_it_sells()
+    {
+        var strategy = PutVertical(""" "sizing": { "mode": "fixed", "contracts": 1 } """, """
+            { "side": "sell", "right": "put", "quantity": 2,
+              "select": { "by": "premiumSpread", "min": 0.5, "max": 5, "maxWidth": 10, "pick": { "key": "credit" } } }
+            """);
+
+        var fill = Assert.Single((await OptionDay.RunAsync(strategy)).Fills);
+
+        Assert.Equal([-2, 2], fill.Legs.Select(l => l.SignedQuantity).Order());
     }
 
     [Fact]

@@ -474,7 +474,7 @@ public sealed class GenericStrategy : OptionStrategyBase
             return null;   // no contract to sell, or this contract is already held against the order
         return new QuotedSide(
             new WeightedQuote(choice.Short, sellLeg.Quantity),
-            [new WeightedQuote(choice.Long, 1)]);   // the vertical protects contract by contract
+            [new WeightedQuote(choice.Long, sellLeg.Quantity)]);   // the vertical protects contract by contract
     }
 
     // A group listing its own contracts anchors on the sold contract, then resolves every buy as a wing
