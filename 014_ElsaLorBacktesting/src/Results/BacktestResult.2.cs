@@ -28,7 +28,7 @@ public sealed record BacktestResult
     /// <summary>Per-session underlying price + regime (the level-aware replayer's reference series); empty under the legacy replayer.</summary>
     public IReadOnlyList<UnderlyingPoint> UnderlyingCurve { get; init; } = Array.Empty<UnderlyingPoint>();
 
-    /// <summary>Per-strategy <see cref="PlotSeries"/> (gated by the strategy's <c>BacktestPlots</c> / <c>LivePlots</c> policy; issue #30). Empty when no plots were emitted.</summary>
+    /// <summary>Per-strategy <see cref="PlotSeries"/> (gated by the strategy's <c>BacktestPlots</c> / <c>LivePlots</c> policy). Empty when no plots were emitted.</summary>
     public IReadOnlyList<PlotSeries> Plots { get; init; } = Array.Empty<PlotSeries>();
 
     /// <summary>Capital the backtest started with.</summary>
@@ -93,7 +93,7 @@ public sealed record BacktestResult
     /// <summary>The single largest losing round trip (signed, negative). Zero when there are no losers.</summary>
     public required decimal LargestLoss { get; init; }
 
-    /// <summary>Per-bar latest entry margin (issue #42). Empty curve and null aggregates when margin enforcement is unset.</summary>
+    /// <summary>Per-bar latest entry margin. Empty curve and null aggregates when margin enforcement is unset.</summary>
     public IReadOnlyList<MarginPoint> MarginCurve { get; init; } = Array.Empty<MarginPoint>();
 
     /// <summary>Peak entry margin observed across the run; 0 when margin enforcement is unset.</summary>
@@ -115,14 +115,14 @@ public sealed record BacktestResult
     public decimal? CapitalRaisedFrom { get; init; }
 
     /// <summary>
-    /// Sessions skipped because the per-day <c>MarginBudget</c> exhausted with no fills placed (issue #51).
+    /// Sessions skipped because the per-day <c>MarginBudget</c> exhausted with no fills placed.
     /// Used to disambiguate "no trades this day" from "engine bug" in coverage reports.
     /// </summary>
     public int MarginDaysSkipped { get; init; }
 
     /// <summary>
     /// Total broker commission across every fill in the run (sum of <c>Fill.Commission</c>). Zero when
-    /// the profile's <c>Costs</c> block is absent or all rates are zero (issue #23).
+    /// the profile's <c>Costs</c> block is absent or all rates are zero.
     /// </summary>
     public decimal TotalCommission { get; init; }
 
