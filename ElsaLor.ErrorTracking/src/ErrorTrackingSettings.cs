@@ -23,9 +23,8 @@ namespace ElsaLor.ErrorTracking
         /// </summary>
         public static string ReleaseOf(System.Reflection.Assembly assembly)
         {
-            var assembled = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             // Falls back to the same value as the Release default when the attribute is absent.
-            return assembled ?? "unknown";
+            return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "unknown";
         }
     }
 }
