@@ -117,9 +117,9 @@ public sealed class DataPhase(BrokerDiagnosticsParams p) : IDiagnosticPhase
         {
             // Nothing below can trade without a two-sided market. Outside the session,
             // say the market is closed rather than failing because of it.
-            string by = sessionOpen ? "no two-sided market" : "market closed: no two-sided market to trade against";
-            report.SkipRemaining(CheckIds, by);
-            AbortReason = by;
+            string reason = sessionOpen ? "no two-sided market" : "market closed: no two-sided market to trade against";
+            report.SkipRemaining(CheckIds, reason);
+            AbortReason = reason;
             return PhaseState.Done;
         }
 
@@ -409,11 +409,11 @@ public sealed class DataPhase(BrokerDiagnosticsParams p) : IDiagnosticPhase
             report.Pass("data.monotonic", "put and call prices move the right way with strike");
             return;
         }
-        var (held, above, right, overlap) = worst.Value;
-        Root root = held.Contract.Root;
+        var (below, above, right, overlap) = worst.Value;
+        Root root = below.Contract.Root;
         string detail = right == Right.Put
-            ? $"{root} {held.Strike:0}P bids {held.Bid:0.00}, above the {above.Strike:0}P offer of {above.Ask:0.00}: a lower strike cannot be worth more (by {overlap:0.00})"
-            : $"{root} {above.Strike:0}C bids {above.Bid:0.00}, above the {held.Strike:0}C offer of {held.Ask:0.00}: a higher strike cannot be worth more (by {overlap:0.00})";
+            ? $"{root} {below.Strike:0}P bids {below.Bid:0.00}, above the {above.Strike:0}P offer of {above.Ask:0.00}: a lower strike cannot be worth more (by {overlap:0.00})"
+            : $"{root} {above.Strike:0}C bids {above.Bid:0.00}, above the {below.Strike:0}C offer of {below.Ask:0.00}: a higher strike cannot be worth more (by {overlap:0.00})";
         if (sessionOpen)
         {
             report.Fail("data.monotonic", detail);
@@ -434,10 +434,10 @@ public sealed class DataPhase(BrokerDiagnosticsParams p) : IDiagnosticPhase
         // Each root is its own grid, so a weekly and a monthly are never compared.
         foreach (Right right in new[] { Right.Put, Right.Call })
         {
-            foreach (var by in chain.Expiry(expiry).Where(q => q.Right == right && DiagnosticOrders.IsTwoSided(q))
+            foreach (var grid in chain.Expiry(expiry).Where(q => q.Right == right && DiagnosticOrders.IsTwoSided(q))
                 .GroupBy(q => q.Contract.Root))
             {
-                var pair = WorstCrossedPairInGrid(by.OrderBy(q => q.Strike).ToList(), right);
+                var pair = WorstCrossedPairInGrid(grid.OrderBy(q => q.Strike).ToList(), right);
                 // Only a strictly larger overlap replaces the current worst, so on ties the first
                 // one found, puts before calls, is kept.
                 if (pair is not null && pair.Value.Overlap > (worst?.Overlap ?? 0m))
@@ -456,17 +456,17 @@ public sealed class DataPhase(BrokerDiagnosticsParams p) : IDiagnosticPhase
         (OptionQuote LowerStrike, OptionQuote HigherStrike, Right Right, decimal Overlap)? worst = null;
         for (int i = 1; i < quotes.Count; i++)
         {
-            OptionQuote held = quotes[i - 1], above = quotes[i];
+            OptionQuote below = quotes[i - 1], above = quotes[i];
             // A put at a lower strike bidding above the next strike's ask, or a call at a higher
             // strike bidding above the lower strike's ask, is a crossing. For example, a 5800P bid
             // of 3.20 against a 5805P ask of 3.00 overlaps by 0.20. Bid and ask are dereferenced
             // directly because only two-sided quotes reach here.
             decimal overlap = right == Right.Put
-                ? held.Bid!.Value - above.Ask!.Value
-                : above.Bid!.Value - held.Ask!.Value;
+                ? below.Bid!.Value - above.Ask!.Value
+                : above.Bid!.Value - below.Ask!.Value;
             if (overlap > 0m && overlap > (worst?.Overlap ?? 0m))
             {
-                worst = (held, above, right, overlap);
+                worst = (below, above, right, overlap);
             }
         }
         return worst;

@@ -107,9 +107,9 @@ public sealed class GenericStrategy : OptionStrategyBase
         _bank = new IndicatorBank(new[] { config.Entry.When }
             .Concat(config.Groups.Select(g => g.When)));
         ConditionEvaluator? entryEvaluator = null;
-        if (config.Entry.When is { } schedule)
+        if (config.Entry.When is { } entryWhen)
         {
-            entryEvaluator = new ConditionEvaluator(schedule);
+            entryEvaluator = new ConditionEvaluator(entryWhen);
             _evaluators.Add(entryEvaluator);
         }
 
