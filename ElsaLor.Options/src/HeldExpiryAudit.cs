@@ -60,20 +60,20 @@ public sealed class HeldExpiryAudit
         // complete.
         Count++;
 
-        var expiryN = expiry.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var expiryText = expiry.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         var what = found is null
             ? "found nothing"
             : "found strike " + found.Strike.ToString("0.##", CultureInfo.InvariantCulture);
 
         // Only the first lookup's description is kept, for the end-of-run summary.
-        _first ??= $"{lookup} in expiry {expiryN} {what}";
+        _first ??= $"{lookup} in expiry {expiryText} {what}";
 
         // The detail is per run and every later lookup repeats it, so it is said once rather
         // than per bar.
         if (Count > 1) return;
 
         _warn(
-            $"{lookup} in expiry {expiryN} {what}, searching only the contracts you hold: the band " +
+            $"{lookup} in expiry {expiryText} {what}, searching only the contracts you hold: the band " +
             "streams no other strike of that right in that expiry, most often because the expiry is " +
             "outside the band's DTE window. There, every strike a roll, re-centre, adjustment or new " +
             "wing looks up is either one of your own legs or not found at all. Lower the floor of your " +

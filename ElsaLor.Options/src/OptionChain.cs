@@ -157,8 +157,8 @@ public sealed class OptionChain
         var found = Filter(right, expiry).FirstOrDefault(q => q.Strike == strike);
         // This fires only on a miss, and only when an expiry was given and the held audit marks it
         // held-only.
-        if (found == null && HeldOnly(right, expiry) is { } held0)
-            _heldAudit?.Record($"ByStrike({Strike(strike)}, {right})", held0, found);
+        if (found == null && HeldOnly(right, expiry) is { } held)
+            _heldAudit?.Record($"ByStrike({Strike(strike)}, {right})", held, found);
         // The ?? false yields true only when _trimAudit is attached, so the ! below cannot see
         // null.
         if (found == null && (_trimAudit?.IsTrimmed(strike, right, expiry) ?? false))

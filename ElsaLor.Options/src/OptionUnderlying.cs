@@ -39,14 +39,14 @@ public sealed record OptionUnderlying
             return owner;
 
         // Distinguish the two ways to get here. A root nothing claims is a reference-data gap.
-        string[] unranked = roots.Where(r => !Known.Any(u => u.Roots.Contains(r)))
+        string[] unknownRoots = roots.Where(r => !Known.Any(u => u.Roots.Contains(r)))
                                  .Select(r => r.Symbol).ToArray();
         // An empty list here means each root is known, but no single underlying holds them all,
         // e.g. SPX with RUT.
-        if (unranked.Length == 0)
+        if (unknownRoots.Length == 0)
             throw new RunRefusedException("RootsSpanMultipleUnderlyings", $"Root(s) [{string.Join(", ", roots.Select(r => r.Symbol))}] span more than one " + "underlying, and a run trades exactly one. Name the roots of a single underlying.", nameof(roots));
 
-        throw new RunRefusedException("RootHasNoKnownUnderlying", $"No underlying is known for root(s) [{string.Join(", ", unranked)}]. " +
+        throw new RunRefusedException("RootHasNoKnownUnderlying", $"No underlying is known for root(s) [{string.Join(", ", unknownRoots)}]. " +
             $"Known roots: [{string.Join(", ", Known.SelectMany(u => u.Roots).Select(r => r.Symbol))}].", nameof(roots));
     }
 

@@ -89,7 +89,7 @@ public sealed class PayoffRangeMarkCheck : IBookMarkCheck
         return ((value, held, callUnits));
     }
 
-    (decimal Floor, decimal Ceiling) PayoffRange(IReadOnlyList<Position> open, (Root Root, DateOnly Expiry) expiry)
+    (decimal Floor, decimal Ceiling) PayoffRange(IReadOnlyList<Position> open, (Root Root, DateOnly Expiry) group)
     {
         // _points always holds at least zero, so both bounds are set before returning.
         decimal floor = decimal.MaxValue, ceiling = decimal.MinValue;
@@ -97,7 +97,7 @@ public sealed class PayoffRangeMarkCheck : IBookMarkCheck
         {
             decimal value = 0m;
             for (int i = 0; i < open.Count; i++)
-                if (InGroup(open[i], expiry, out OptionContract? contract))
+                if (InGroup(open[i], group, out OptionContract? contract))
                 {
                     decimal intrinsic = contract!.Right == Right.Call
                         ? Math.Max(settle - contract.Strike, 0m)

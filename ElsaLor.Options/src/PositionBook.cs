@@ -620,8 +620,8 @@ internal sealed class PositionBook
     private void TrackClose(OptionPosition position, CloseRequest request, OrderTicket ticket,
         IEnumerable<OptionContract> legs)
     {
-        var viewed = legs.ToArray();
-        _ctx.RegisterCloseOrder(ticket, viewed, $"position {position.Tag}");
+        var contracts = legs.ToArray();
+        _ctx.RegisterCloseOrder(ticket, contracts, $"position {position.Tag}");
 
         // The close is still registered with the context but not tracked here, so its legs are not
         // busy and the next slice sends them again.
@@ -631,7 +631,7 @@ internal sealed class PositionBook
         }
 
         _orders[ticket.OrderId] = new OrderOf(position, Purpose.Close,
-            request.AllReason ?? "close", null, viewed);
+            request.AllReason ?? "close", null, contracts);
         position.WorkingTickets.Add(ticket);
     }
 

@@ -82,18 +82,18 @@ public static class AtmIvCalculator
         decimal spot)
     {
         // Strike → average IV across whichever rights are available at that strike
-        var iByStrike = quotes.GroupBy(q => q.Strike)
+        var ivByStrike = quotes.GroupBy(q => q.Strike)
             .Select(g => (Strike: g.Key, Iv: RepresentativeIv(g.ToList(), g.Key, spot)))
             .OrderBy(s => s.Strike)
             .ToList();
 
         // Bracket spot: largest strike ≤ spot and smallest strike ≥ spot
-        var exactMatch = iByStrike.Where(s => s.Strike == spot).ToList();
+        var exactMatch = ivByStrike.Where(s => s.Strike == spot).ToList();
         // Spot on a strike averages every quote there, calls and puts alike.
         if (exactMatch.Count > 0) return exactMatch[0].Iv;
 
-        var lower = iByStrike.Where(s => s.Strike < spot).ToList();
-        var upper = iByStrike.Where(s => s.Strike > spot).ToList();
+        var lower = ivByStrike.Where(s => s.Strike < spot).ToList();
+        var upper = ivByStrike.Where(s => s.Strike > spot).ToList();
         // Spot below the lowest strike or above the highest gives no ATM value for this expiry.
         if (lower.Count == 0 || upper.Count == 0) return null;
 

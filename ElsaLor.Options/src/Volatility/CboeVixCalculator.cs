@@ -266,8 +266,8 @@ public static class CboeVixCalculator
     /// </summary>
     public static decimal? FromTerms(VixTerm near, VixTerm next)
     {
-        var nt1 = (double)near.MinutesToSettlement;
-        var nt2 = (double)next.MinutesToSettlement;
+        var nt1 = near.MinutesToSettlement;
+        var nt2 = next.MinutesToSettlement;
 
         const double n30 = TargetMinutes;
 
