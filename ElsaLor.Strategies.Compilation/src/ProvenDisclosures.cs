@@ -66,7 +66,7 @@ public static class ProvenDisclosures
     {
         // (0, 0) must come before the min == max arm, or same-day expiry would read "expiring in 0
         // days".
-        var text = (envelope.DteMin, envelope.DteMax) switch
+        return (envelope.DteMin, envelope.DteMax) switch
         {
             (0, 0) => Proven("Uses contracts expiring the same day."),
             (var min, var max) when min is not null && min == max => Proven($"Uses contracts expiring in {min} days."),
@@ -75,8 +75,6 @@ public static class ProvenDisclosures
             (var min, null) when min is not null => Proven($"Uses contracts expiring in at least {envelope.DteMin} days.", risky: true),
             _ => Proven("Uses contracts of any expiry.", risky: true),
         };
-
-        return text;
     }
 
     private static StrategyDisclosure NearestExpiries(OptionSelector band)

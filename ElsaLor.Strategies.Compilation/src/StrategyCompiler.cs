@@ -36,7 +36,7 @@ public sealed class StrategyCompiler : ISourceCompiler
         {
             refs.Add(bcl);
         }
-        refs.AddRange(SdkAssemblies.Select(a => (MetadataReference)MetadataReference.CreateFromFile(a.Location)));
+        refs.AddRange(SdkAssemblies.Select(a => MetadataReference.CreateFromFile(a.Location)));
         return refs;
     }
 
@@ -168,8 +168,8 @@ public sealed class StrategyCompiler : ISourceCompiler
         }
 
         // A build that emits can still reach a forbidden API; it is refused with the same kind of diagnostics.
-        var fDiagnostics = ForbiddenApiChecks.Run(compilation, tree);
-        return fDiagnostics.Count > 0 ? (null, fDiagnostics, compilation, tree) : (stream.ToArray(), [], compilation, tree);
+        var forbidden = ForbiddenApiChecks.Run(compilation, tree);
+        return forbidden.Count > 0 ? (null, forbidden, compilation, tree) : (stream.ToArray(), [], compilation, tree);
     }
 
     /// <summary>Exactly one strategy class per source. Zero is not a valid strategy; two is a host that cannot know which one runs.</summary>

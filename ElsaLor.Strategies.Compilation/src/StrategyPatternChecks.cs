@@ -800,9 +800,9 @@ internal static class StrategyPatternChecks
     /// The order argument of a send: named `order:`, otherwise the first
     /// unnamed argument.
     /// </summary>
-    private static ExpressionSyntax? OrderArgument(InvocationExpressionSyntax open)
+    private static ExpressionSyntax? OrderArgument(InvocationExpressionSyntax call)
     {
-        var arguments = open.ArgumentList.Arguments;
+        var arguments = call.ArgumentList.Arguments;
         // As for legs, a named `order:` argument wins over position, so a reordered named call
         // still finds its order.
         var argument = arguments.FirstOrDefault(a => a.NameColon?.Name.Identifier.Text == "order")
