@@ -157,7 +157,7 @@ public sealed class IbkrHistorySource
         // more than a minute before the current minute.
         var currentMinute = new DateTimeOffset(now.UtcTicks - now.UtcTicks % TimeSpan.TicksPerMinute, TimeSpan.Zero);
         var kept = priorDays.ToHashSet();
-        var underlying = new List<(DateTimeOffset At, decimal Mid)>(bars.Count);
+        var underlying = new List<(DateTimeOffset At, decimal Close)>(bars.Count);
         foreach (var bar in bars)
         {
             // With FormatDate 2 the bar date is epoch seconds. A bar whose date does not parse is
@@ -173,7 +173,7 @@ public sealed class IbkrHistorySource
                 underlying.Add((at, Price(bar.Close)));
         }
         // Samples come out in time order whatever order the bars arrived in.
-        return [.. underlying.OrderBy(static s => s.At).Select(static s => s.Mid)];
+        return [.. underlying.OrderBy(static s => s.At).Select(static s => s.Close)];
     }
 
     private async Task<Dictionary<DateOnly, HistoricalBar>> DailyAsync(

@@ -377,8 +377,7 @@ public sealed class IbkrOptionDataSource : IMarketDataSource<OptionMarket>, IAsy
             var desired = active.Contracts.ToHashSet();
             TrimmedBandAudit.SetTrimmed(active.TrimmedBand, _lineBudget);
             if (active.Capped || active.AdHocCapped) {
-                int desiredCount = desired.Count;
-                var warning = (_lineBudget, desiredCount, active.AdHocCapped);
+                var warning = (_lineBudget, desired.Count, active.AdHocCapped);
                 // The tuple compares by value. The trim warning repeats only when the budget, the
                 // desired count or the ad hoc flag changes, not on every pass.
                 if (_lastTrimWarning != warning) {

@@ -193,7 +193,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         {
             // Resolve every listed leg. A ratio above one reaches TWS
             // unchanged; whether the broker accepts it is its call.
-            var legFills = new List<(OrderLeg Leg, int ConId)>(order.Legs.Count);
+            var legConIds = new List<(OrderLeg Leg, int ConId)>(order.Legs.Count);
             instrumentByCon = new(order.Legs.Count);
             qtyByCon = new(order.Legs.Count);
             var legRules = new List<MarketRule>(order.Legs.Count);
@@ -202,15 +202,15 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
                 var oc = (OptionContract)leg.Instrument;
                 var cr = Resolve(oc);
                 legRules.Add(RuleFor(cr));
-                legFills.Add((leg, cr.ConId));
+                legConIds.Add((leg, cr.ConId));
                 instrumentByCon[cr.ConId] = leg.Instrument;
                 qtyByCon[cr.ConId] = leg.Quantity;
             }
             rules = legRules;
             wire = BuildOrder(order, rules, single);
             wireContract = single is null
-                ? IbkrContractMapper.BagContract(_underlying, legFills)
-                : IbkrContractMapper.ToIbContract(_underlying, (OptionContract)single.Instrument, legFills[0].ConId);
+                ? IbkrContractMapper.BagContract(_underlying, legConIds)
+                : IbkrContractMapper.ToIbContract(_underlying, (OptionContract)single.Instrument, legConIds[0].ConId);
         }
 
         var id = _tws.NextOrderId();
@@ -728,7 +728,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         // commission has landed. Otherwise it waits, from the first turn it
         // could book, up to CommissionWait (not at all once BookWithoutWaiting
         // is set), and then books what it has.
-        var pendingCommissions = _bookWithoutWaiting || now - live.EndedAt.Value >= CommissionWait;
+        var waitOver = _bookWithoutWaiting || now - live.EndedAt.Value >= CommissionWait;
         // Legs whose summed shares fall short of the ordered quantity. A leg with no execution
         // counts as 0. An order that ended early skips this check, because a shortfall is expected
         // there.
@@ -738,7 +738,7 @@ public sealed class IbkrExecutionProvider : ILiveExecutionProvider, IDisposable
         // skip the wait for commissions.
         var unpriced = died ? 0
             : byConId.Values.SelectMany(v => v).Count(e => !live.CommissionByExecId.ContainsKey(e.ExecId));
-        if ((shortLegs.Count > 0 || unpriced > 0) && !pendingCommissions) return;
+        if ((shortLegs.Count > 0 || unpriced > 0) && !waitOver) return;
 
         // Reached only for an order marked Filled with no execution on any expected contract.
         if (byConId.Count == 0)
