@@ -40,7 +40,7 @@ public static class TwsContractDecoder {
   /// type, currency and multiplier stay at their defaults. The sec-id count decides how many string
   /// pairs follow.
   /// </summary>
-  public static (WireContract Contract, double MinTick, string OrderTypes, string ValidExchanges)
+  public static (WireContract Contract, double MinTick, string ValidExchanges, string MarketRuleIds)
       ReadContractDetailsPrefix(TwsFieldReader r) {
     _ = r.ReadString();
     _ = r.ReadString();
@@ -57,7 +57,7 @@ public static class TwsContractDecoder {
     var minTick = r.ReadDouble();
     _ = r.ReadString();
     _ = r.ReadString();
-    var orderTypes = r.ReadString();
+    var validExchanges = r.ReadString();
     _ = r.ReadInt();
     _ = r.ReadInt();
     _ = r.ReadString();
@@ -80,7 +80,7 @@ public static class TwsContractDecoder {
     _ = r.ReadInt();
     _ = r.ReadString();
     _ = r.ReadString();
-    var validExchanges = r.ReadString();
+    var marketRuleIds = r.ReadString();
     var contract = new WireContract {
       ConId = conId,
       LastTradeDateOrContractMonth = lastTradeDateOrContractMonth,
@@ -89,7 +89,7 @@ public static class TwsContractDecoder {
       Exchange = exchange,
       TradingClass = tradingClass,
     };
-    return (contract, minTick, orderTypes, validExchanges);
+    return (contract, minTick, validExchanges, marketRuleIds);
   }
 
   private static string SplitLastTradeDate(string lastTradeDateOrContractMonth) {

@@ -56,16 +56,16 @@ public static class TwsMessageDecoder {
     // Version >= 3 carries the tick attribute OR'd into one int:
     // bit 0 = can-be-auto-executed, bit 1 = past-limit, bit 2 = pre-open.
     var isAutoExecutable = false;
-    var tickAttribLast = false;
+    var pastLimit = false;
     var preOpen = false;
     if (version >= 3) {
       var tickAttrib = reader.ReadInt();
       isAutoExecutable = (tickAttrib & 0x1) != 0;
-      tickAttribLast = (tickAttrib & 0x2) != 0;
+      pastLimit = (tickAttrib & 0x2) != 0;
       preOpen = (tickAttrib & 0x4) != 0;
     }
     return new TickPriceMessage(requestId, tickType, price, isAutoExecutable,
-        tickAttribLast, preOpen, size, companionSizeTickType);
+        pastLimit, preOpen, size, companionSizeTickType);
   }
 
   private static TickSizeMessage DecodeTickSize(TwsFieldReader reader) {
@@ -104,12 +104,11 @@ public static class TwsMessageDecoder {
 
   // Modelled greeks. Sentinel: -1/-2 -> double.MaxValue.
   private static TickOptionComputationMessage DecodeTickOptionComputation(TwsFieldReader reader) {
-    // Unlike most decoders, the version is kept in the record. Price-like fields use -1 as the
-    // sentinel and the greeks use -2. Once replaced, double.MaxValue is the only "absent" marker
-    // in the record.
-    var version = reader.ReadInt();
+    // No version field; the request id comes first. Price-like fields use -1 as the sentinel and
+    // the greeks use -2. Once replaced, double.MaxValue is the only "absent" marker in the record.
     var requestId = reader.ReadInt();
     var tickType = reader.ReadInt();
+    var tickAttrib = reader.ReadInt();
     var impliedVol = reader.ReadDouble();
     if (TwsProtocol.IsSentinel(impliedVol, -1d)) {
       impliedVol = double.MaxValue;
@@ -150,7 +149,7 @@ public static class TwsMessageDecoder {
       undPrice = double.MaxValue;
     }
 
-    return new TickOptionComputationMessage(version, requestId, tickType, impliedVol,
+    return new TickOptionComputationMessage(requestId, tickType, tickAttrib, impliedVol,
         delta, optPrice, pvDividend, gamma, vega, theta, undPrice);
   }
 
@@ -230,10 +229,10 @@ public static class TwsMessageDecoder {
       var high = reader.ReadDouble();
       var low = reader.ReadDouble();
       var close = reader.ReadDouble();
-      var average = ReadBarDecimal(reader);
       var volume = ReadBarDecimal(reader);
+      var wap = ReadBarDecimal(reader);
       var barCount = reader.ReadInt();
-      bars.Add(new WireBar(date, open, high, low, close, average, volume, barCount));
+      bars.Add(new WireBar(date, open, high, low, close, volume, wap, barCount));
     }
 
     return new HistoricalDataMessage(requestId, bars);
@@ -267,9 +266,9 @@ public static class TwsMessageDecoder {
     // No version field; the request id comes first.
     var requestId = reader.ReadInt();
     var dailyPnL = reader.ReadDouble();
-    var realizedPnL = reader.ReadDouble();
     var unrealizedPnL = reader.ReadDouble();
-    return new PnlMessage(requestId, dailyPnL, realizedPnL, unrealizedPnL);
+    var realizedPnL = reader.ReadDouble();
+    return new PnlMessage(requestId, dailyPnL, unrealizedPnL, realizedPnL);
   }
 
   private static OrderStatusMessage DecodeOrderStatus(TwsFieldReader reader) {
@@ -290,18 +289,18 @@ public static class TwsMessageDecoder {
   }
 
   private static OpenOrderMessage DecodeOpenOrder(TwsFieldReader reader) {
-    var (orderId, contract, action, totalQuantity, orderState, orderRef) =
+    var (orderId, contract, orderType, totalQuantity, orderState, account) =
         TwsOrderDecoder.ReadOpenOrder(reader);
-    return new OpenOrderMessage(orderId, contract, action, totalQuantity, orderState, orderRef);
+    return new OpenOrderMessage(orderId, contract, orderType, totalQuantity, orderState, account);
   }
 
   private static ContractDataMessage DecodeContractData(TwsFieldReader reader) {
     // Only the leading part of the details is decoded; the rest of the frame is left unread.
     var requestId = reader.ReadInt();
-    var (contract, minTick, orderTypes, validExchanges) =
+    var (contract, minTick, validExchanges, marketRuleIds) =
         TwsContractDecoder.ReadContractDetailsPrefix(reader);
     var contractDetails = new WireContractDetails(contract, minTick,
-        validExchanges, orderTypes);
+        marketRuleIds, validExchanges);
     return new ContractDataMessage(requestId, contractDetails);
   }
 
@@ -364,9 +363,9 @@ public static class TwsMessageDecoder {
     var multiplier = reader.ReadString();
     // Each list is prefixed by its count. Expirations come before strikes, and a count of zero or
     // less leaves that list empty.
-    var exchangeCount = reader.ReadInt();
+    var expirationCount = reader.ReadInt();
     var expirations = new List<string>();
-    for (var i = 0; i < exchangeCount; i++) {
+    for (var i = 0; i < expirationCount; i++) {
       expirations.Add(reader.ReadString());
     }
 

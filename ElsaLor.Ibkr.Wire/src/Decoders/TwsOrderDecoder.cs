@@ -3,23 +3,22 @@ namespace ElsaLor.Ibkr.Wire.Decoders;
 public static class TwsOrderDecoder {
   /// <summary>
   /// Reads the open-order body by position. Only the order id, the contract with its trading class,
-  /// quantity, action, order ref and the final state string are kept. Quantity comes before action
-  /// on the wire.
+  /// quantity, order type, account and the final state string are kept.
   /// </summary>
-  public static (int OrderId, WireContract Contract, string Action,
-      decimal TotalQuantity, WireOrderState OrderState, string OrderRef)
+  public static (int OrderId, WireContract Contract, string OrderType,
+      decimal TotalQuantity, WireOrderState OrderState, string Account)
       ReadOpenOrder(TwsFieldReader r) {
     var orderId = r.ReadInt();
-    var contractId = TwsContractDecoder.ReadContract(r);
-    contractId = contractId with { TradingClass = r.ReadString() };
+    var contract = TwsContractDecoder.ReadContract(r);
+    contract = contract with { TradingClass = r.ReadString() };
     _ = r.ReadString();
     var totalQuantity = r.ReadDecimal();
-    var action = r.ReadString();
+    var orderType = r.ReadString();
     _ = r.ReadDoubleMax();
     _ = r.ReadDoubleMax();
     _ = r.ReadString();
     _ = r.ReadString();
-    var orderRef = r.ReadString();
+    var account = r.ReadString();
     _ = r.ReadString();
     _ = r.ReadInt();
     _ = r.ReadString();
@@ -106,11 +105,11 @@ public static class TwsOrderDecoder {
 
     _ = r.ReadIntMax();
     _ = r.ReadIntMax();
-    var volotilityPresent = r.ReadDoubleMax();
-    // The volatility block follows only for a positive value that is not the double.MaxValue
-    // sentinel.
-    if (volotilityPresent > 0 &&
-        !TwsProtocol.IsSentinel(volotilityPresent, double.MaxValue)) {
+    var scalePriceIncrement = r.ReadDoubleMax();
+    // The rest of the scale block follows only for a positive price increment that is not the
+    // double.MaxValue sentinel.
+    if (scalePriceIncrement > 0 &&
+        !TwsProtocol.IsSentinel(scalePriceIncrement, double.MaxValue)) {
       _ = r.ReadDoubleMax();
       _ = r.ReadIntMax();
       _ = r.ReadDoubleMax();
@@ -152,6 +151,6 @@ public static class TwsOrderDecoder {
     _ = r.ReadBool();
     // The status string comes after two flags.
     var orderState = new WireOrderState(r.ReadString());
-    return (orderId, contractId, action, totalQuantity, orderState, orderRef);
+    return (orderId, contract, orderType, totalQuantity, orderState, account);
   }
 }

@@ -22,33 +22,33 @@ public static class TwsHistoricalDataEncoder
         int formatDate,
         bool keepUpToDate)
     {
-        var r = new TwsFieldWriter();
-        r.WriteInt(20);
-        r.WriteInt(reqId);
-        TwsContractRequestEncoder.WriteContract(r, contract);
-        r.WriteBool(contract.IncludeExpired);
-        r.WriteString(endDateTime);
-        r.WriteString(barSize);
-        r.WriteString(duration);
-        r.WriteBool(useRth);
-        r.WriteString(whatToShow);
-        r.WriteInt(formatDate);
+        var w = new TwsFieldWriter();
+        w.WriteInt(OutboundMessageId.RequestHistoricalData);
+        w.WriteInt(reqId);
+        TwsContractRequestEncoder.WriteContract(w, contract);
+        w.WriteBool(contract.IncludeExpired);
+        w.WriteString(endDateTime);
+        w.WriteString(barSize);
+        w.WriteString(duration);
+        w.WriteBool(useRth);
+        w.WriteString(whatToShow);
+        w.WriteInt(formatDate);
         // Combo legs are sent only for "BAG" contracts; for any other type no count is written, so
         // the keepUpToDate flag follows formatDate directly.
-        TwsContractRequestEncoder.WriteComboLegs(r, contract);
-        r.WriteBool(keepUpToDate);
-        r.WriteString(""); // chartOptions
-        return r.ToFrame();
+        TwsContractRequestEncoder.WriteComboLegs(w, contract);
+        w.WriteBool(keepUpToDate);
+        w.WriteString(""); // chartOptions
+        return w.ToFrame();
     }
 
     public static byte[] CancelHistoricalData(int reqId)
     {
-        var r = new TwsFieldWriter();
-        r.WriteInt(25);
+        var w = new TwsFieldWriter();
+        w.WriteInt(OutboundMessageId.CancelHistoricalData);
         // Unlike the request above, the cancel message carries an explicit version field before
         // the request ID.
-        r.WriteInt(1); // version
-        r.WriteInt(reqId);
-        return r.ToFrame();
+        w.WriteInt(1); // version
+        w.WriteInt(reqId);
+        return w.ToFrame();
     }
 }
