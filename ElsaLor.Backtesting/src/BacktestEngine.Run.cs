@@ -21,8 +21,8 @@ public sealed partial class BacktestEngine<TMarket>
         if (_config.Logger is IMarketTimeStampedLogger stamped) stamped.StampWith(MarketTimeOfLine);
         strategy.OnStart(ctx);
 
-        var (inStepFolded, warmed) = _indicators.WarmUp(_fullHistory.WarmupSamples, _fullHistory.WarmupInstrument);
-        WarnUnwarmedIndicators(inStepFolded, warmed);
+        var (unfollowed, notSeeded) = _indicators.WarmUp(_fullHistory.WarmupSamples, _fullHistory.WarmupInstrument);
+        WarnUnwarmedIndicators(unfollowed, notSeeded);
 
         var cadence = strategy.Cadence;
         DateOnly? currentDay = null;
@@ -181,7 +181,7 @@ public sealed partial class BacktestEngine<TMarket>
 
     private BacktestResult BuildResult()
     {
-        var result = BacktestMetrics.Compute(_equityCurve, _fills, _startingCapital) with
+        return BacktestMetrics.Compute(_equityCurve, _fills, _startingCapital) with
         {
             UnderlyingCurve = _underlyingCurve,
             Plots = _plots.Series(),
@@ -194,7 +194,6 @@ public sealed partial class BacktestEngine<TMarket>
             MarginDaysSkipped = _marginDaysSkipped,
             CapitalRaisedFrom = _capitalRaisedFrom,
         };
-        return result;
     }
 
     /// <summary>

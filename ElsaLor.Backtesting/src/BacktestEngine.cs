@@ -193,8 +193,7 @@ public sealed partial class BacktestEngine<TMarket> : IStrategyContext, IMarketV
     /// </summary>
     private Refusal? RefuseForMargin(Order order)
     {
-        var judged = Judge(order, _current!, null);
-        var (refusal, unpriced) = judged;
+        var (refusal, unpriced) = Judge(order, _current!, null);
         if (unpriced && _lastPriced is { } last && !ReferenceEquals(last, _current))
             refusal = Judge(order, last, _lastPricedAt).Refusal;
         return refusal;
@@ -293,19 +292,19 @@ public sealed partial class BacktestEngine<TMarket> : IStrategyContext, IMarketV
     /// </summary>
     private void RaiseCapitalToFit(MarginAssessment assessment, decimal premium)
     {
-        var channelled = premium > assessment.Total;
+        var sizedOnPremium = premium > assessment.Total;
         var raised = RoundUpToTwoSignificantFigures(Math.Max(assessment.Total, premium) * CapitalFitHeadroom);
         var shortfall = raised - _startingCapital;
         _portfolio.AddCash(shortfall);
         for (var i = 0; i < _equityCurve.Count; i++)
             _equityCurve[i] = _equityCurve[i] with { Equity = _equityCurve[i].Equity + shortfall };
         var largest = assessment.Largest;
-        var first = channelled
+        var first = sizedOnPremium
             ? $"The first entry needed {premium:0.00} to pay its premium"
             : $"The first entry needed {assessment.Total:0.00} in margin" + LargestRequirementAside(largest);
         _config.Logger.Warn($"Starting capital raised from {_startingCapital:0.00} to {raised:0.00} before the first trade. "
             + $"{first}, and this run fits its starting capital to its first entry: {CapitalFitHeadroom:0.0} times "
-            + $"that {(channelled ? "premium" : "requirement")}, rounded up, so one losing trade does not "
+            + $"that {(sizedOnPremium ? "premium" : "requirement")}, rounded up, so one losing trade does not "
             + $"leave it unable to open the next. Every return and ratio in this run is measured against {raised:0.00}.");
         _capitalRaisedFrom ??= _startingCapital;
         _startingCapital = raised;

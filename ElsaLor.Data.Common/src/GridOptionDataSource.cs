@@ -460,12 +460,12 @@ public sealed class GridOptionDataSource : IMarketDataSource<OptionMarket>
         HashSet<int> pulled,
         Dictionary<int, TickRow> before)
     {
-        var dilemmafree = new List<TickRow>(rows.Count);
+        var replaced = new List<TickRow>(rows.Count);
         foreach (var r in rows)
         {
-            dilemmafree.Add(pulled.Contains(r.SymbolId) && before.TryGetValue(r.SymbolId, out var b) ? b : r);
+            replaced.Add(pulled.Contains(r.SymbolId) && before.TryGetValue(r.SymbolId, out var b) ? b : r);
         }
-        return dilemmafree;
+        return replaced;
     }
 
     /// <summary>Pairs each timestamp's rows with the next timestamp's, so one can be inspected against what followed it. Read exactly one

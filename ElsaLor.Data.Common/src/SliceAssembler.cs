@@ -126,8 +126,8 @@ public sealed class SliceAssembler
         bool pulledQuote = false, QuoteCleaning? cleaning = null)
     {
         cleaning ??= QuoteCleaning.AllOn; // a bare call keeps every tidy; the generator passes what was chosen
-        var ask = pulledQuote ? (decimal?)null : PriceConversion.ToAskPrice(row.AskPrice); // no offer: Ask reads none
-        var bid = pulledQuote ? (decimal?)null : PriceConversion.ToPrice(row.BidPrice);
+        var ask = pulledQuote ? null : PriceConversion.ToAskPrice(row.AskPrice); // no offer: Ask reads none
+        var bid = pulledQuote ? null : PriceConversion.ToPrice(row.BidPrice);
         // Only an exact zero is cleared; a missing bid stays missing and a positive bid is kept.
         if (bid is 0m && (lostQuote
                           || cleaning.IsOn(QuoteRule.ItmZeroBid) && InTheMoney(contract, underlying)))

@@ -89,7 +89,7 @@ public sealed partial class FeedTickSource
 
         private static TickRow IndexTick(DateTimeOffset ts, double spot)
         {
-            return new TickRow(ts, 0, spot, null, null, null, null, null, null, null, null, null, null);
+            return new TickRow(ts, FeedSymbolCatalogSource.IndexSymbolId, spot, null, null, null, null, null, null, null, null, null, null);
         }
 
 

@@ -54,7 +54,7 @@ public sealed partial class FeedTickSource(IFeedHttpClient client, SymbolCatalog
         HashSet<(Root, DateOnly)> pairs = ExpiryPairsFor(symbolIds);
         // Symbol id 0 is the index row. Its price comes from the underlying price carried on
         // option bars, not from any contract.
-        bool needsIndex = wanted.Contains(0);
+        bool needsIndex = wanted.Contains(FeedSymbolCatalogSource.IndexSymbolId);
 
         foreach (DateOnly day in DaysIn(fromExclusive, toInclusive))
         {
@@ -75,7 +75,7 @@ public sealed partial class FeedTickSource(IFeedHttpClient client, SymbolCatalog
     {
         HashSet<int> wanted = [symbolId];
         HashSet<(Root, DateOnly)> pairs = ExpiryPairsFor(wanted);
-        bool needsIndex = symbolId == 0;
+        bool needsIndex = symbolId == FeedSymbolCatalogSource.IndexSymbolId;
 
         // One tick is taken off the start so that the exclusive day walk still covers the day of
         // atOrAfter itself.

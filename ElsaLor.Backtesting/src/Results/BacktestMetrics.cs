@@ -263,8 +263,8 @@ public static class BacktestMetrics
         // dilute the downside deviation; with no down days it is 0 and Sortino reports 0.
         double downsideStdDev = Math.Sqrt(returns.Sum(r => Math.Min(0, r) * Math.Min(0, r)) / returns.Count);
 
-        double annualC = stdDev > 0 ? mean / stdDev * Math.Sqrt(TradingDaysPerYear) : 0d;
+        double annual = stdDev > 0 ? mean / stdDev * Math.Sqrt(TradingDaysPerYear) : 0d;
         double downsideAnnual = downsideStdDev > 0 ? mean / downsideStdDev * Math.Sqrt(TradingDaysPerYear) : 0d;
-        return (annualC, downsideAnnual);
+        return (annual, downsideAnnual);
     }
 }

@@ -47,11 +47,11 @@ public static class BacktestRunner
         var (progress, historyProgress, log) = reporting;
         // The cast throws InvalidCastException for any strategy that does not derive from
         // OptionStrategyBase; this runner only composes option backtests.
-        var options = (OptionStrategyBase)strategy;
-        var envelope = options.DefineUniverse();
+        var optionStrategy = (OptionStrategyBase)strategy;
+        var envelope = optionStrategy.DefineUniverse();
         // The envelope is validated before the band, because the band is checked against it.
         envelope.ValidateAsEnvelope("strategy");
-        var band = options.DefineBand(envelope);
+        var band = optionStrategy.DefineBand(envelope);
         // A null band means the strategy declares none, and the validation is skipped.
         band?.ValidateUnder(envelope, "band");
         var dataOptions = BacktestComposer.BuildDataSourceOptions(spec, connection.ConnectionString, envelope);
@@ -77,7 +77,7 @@ public static class BacktestRunner
 
         // Declared rather than guessed: a strategy that never reads open interest must not pay
         // for it.
-        var optionData = options.DefineOptionData()
+        var optionData = optionStrategy.DefineOptionData()
             ?? throw new RunRefusedException("OptionDataNull", "DefineOptionData() returned null. Return OptionDataSpec.None to declare nothing.");
 
         // Checked here for the reason the history line above is.
