@@ -195,17 +195,7 @@ public sealed class OrderLifecycleProbe
         report.Fail(Id("working"), $"not working within {_timeout.TotalSeconds:0}s (last status {_lastStatus})");
         Finish(report, "order never reached working");
         // An order the broker still holds is withdrawn so it is not left live after the probe.
-        var ticket = ctx.OpenOrders.FirstOrDefault(t => t.OrderId == _orderId);
-        if (ticket is null) return;
-        try
-        {
-            ctx.Cancel(ticket);
-        }
-        catch (System.Exception e)
-        {
-            // The probe has already finished and reported, so a failed cancel is only logged.
-            ctx.Log.Error($"Cancel failed for {_prefix}: {e.Message}");
-        }
+        PositionCloser.TryCancel(ctx, _orderId);
     }
 
     /// <summary>Reprices the working order to the probe's reprice price.</summary>

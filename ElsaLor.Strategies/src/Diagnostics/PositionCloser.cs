@@ -156,7 +156,7 @@ public sealed class PositionCloser
         return null;
     }
 
-    private static void TryCancel(IOptionContext ctx, Guid id)
+    internal static void TryCancel(IOptionContext ctx, Guid id)
     {
         var ticket = ctx.OpenOrders.FirstOrDefault(t => t.OrderId == id);
         if (ticket is null)
