@@ -78,7 +78,7 @@ public sealed class EconomicCalendar(EconomicEventSet set, Func<DateTimeOffset> 
         RequireFrom(AllKinds[0], EtDate(from));
         foreach (var kind in AllKinds) RequireCovered(kind, EtDate(to));
 
-        return set.Events.Where(e => IsVisible(e) && e.At >= from && e.At <= to).ToList();
+        return set.Events.Where(e => !e.Unscheduled && e.At >= from && e.At <= to).ToList();
     }
 
     public DateOnly? KnownThrough(EconomicEventKind kind) =>
